@@ -1,0 +1,434 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using QuasaTec.Misc;
+
+namespace QuasaTec.IO
+{
+    /// <summary>
+    /// Reads and writes INI files either through the Win32 profile API (the Native methods) or by
+    /// rewriting the whole file as text. The text methods find sections and keys by substring
+    /// before any exact check.
+    /// </summary>
+    public class IniFileManager
+    {
+        public static bool Debug { get; set; }
+
+        [DllImport("kernel32", EntryPoint = "WritePrivateProfileString")] // is a wrapper for WritePrivateProfileString Win32 API
+        private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);
+
+        [DllImport("kernel32", EntryPoint = "GetPrivateProfileString")]  // is a wrapper for GetPrivateProfileString Win32 API
+        private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
+
+        /// <summary>
+        /// wrapper native function
+        /// </summary>
+        public static string GetIniValueNative(string filepath, string section, string key, int size = 255)
+        {
+            // size is both the buffer capacity and the length passed to the API, so a longer value
+            // comes back cut to size - 1 characters, e.g. 254 with the default.
+            var returnString = new StringBuilder(size);
+            // A missing key or file yields the empty default, which cannot be told apart from a
+            // key set to an empty value.
+            GetPrivateProfileString(section, key, "", returnString, size, filepath); // call native function
+            return returnString.ToString();
+        }
+
+        public static string GetIniValueNative(string filepath, string section, string key, string defaultValue, int size = 255)
+        {
+            var returnString = new StringBuilder(size);
+            GetPrivateProfileString(section, key, defaultValue, returnString, size, filepath); // call native function
+            return returnString.ToString();
+        }
+
+        /// <summary>
+        /// read the value of a key in a specific section from the ini file
+        /// </summary>
+        public static string GetIniValue(string filePath, string section, string key, string defaultValue)
+        {
+            var section2Search = defaultValue;   // if the key is not found we give back the default value
+            if (!IsFileExists(filePath)) return section2Search;
+            var lines = new List<string>();
+            using (var fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
+            using (var sr = new StreamReader(fs))
+            {
+                string line;
+                while ((line = sr.ReadLine()) != null) lines.Add(line);
+            }
+            var found = false;
+            foreach (var line in lines)
+            {
+                // The section test is a substring match, so section "Key" also matches "[Keys]".
+                // found is never cleared, so once a header matches, keys in every later section
+                // are searched too.
+                if (line.Trim().StartsWith("[") && line.Trim().EndsWith("]") && line.Contains(section))
+                    found = true;
+                else if (found && line.Contains(key))
+                {
+                    var tabKeyValue = line.Split('='); // get the key and value in an undetermined size array
+                    // A value containing '=' splits into more than two parts and is skipped, so
+                    // such a key falls back to defaultValue.
+                    if (tabKeyValue.Length == 2) // Normal case: we have only one sign "="
+                    {
+                        if (tabKeyValue[0].Trim() != key) continue; // we don't have really found, this comparison is for example from websocket and websocketserver
+                        section2Search = tabKeyValue[1].Trim(); // trim eliminates the spaces before and after the value
+                        break; // We take the first occurrence in the section
+                    }
+                }
+            }
+            return section2Search;
+        }
+
+        public static string GetIniValue(string filePath, string key, string defaultValue)
+        {
+            var section2Search = defaultValue;   // if the key is not found we give back the default value
+            if (!IsFileExists(filePath)) return section2Search;
+            var lines = new List<string>();
+            using (var fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
+            using (var sr = new StreamReader(fs))
+            {
+                string line;
+                while ((line = sr.ReadLine()) != null) lines.Add(line);
+            }
+            foreach (var line in lines)
+            {
+                // A bracket at either edge is enough to skip the line, so a key=value line ending
+                // with ']' is ignored.
+                if (line.Trim().StartsWith("[") || line.Trim().EndsWith("]")) continue;
+                // bypass section line because we are looking in all sections instead of one
+                if (!line.Contains('=') || !line.Contains(key)) continue;
+                var tabKeyValue = line.Split('='); // get the key and value in an undetermined size array
+                if (tabKeyValue.Length != 2) continue;  // we don't have only one "="
+                if (tabKeyValue[0].Trim() != key) continue; // we don't have really found, this comparison is for example from websocket and websocketserver
+                section2Search = tabKeyValue[1].Trim(); // trim eliminates the spaces before and after the value
+                break; // We take the first occurrence
+            }
+            return section2Search;
+        }
+
+        /// <summary>
+        /// get the associated section name of a key from the ini file
+        /// </summary>
+        public static string GetSectionName(string filePath, string key, string defaultValue = null)
+        {
+            string section2Search = defaultValue;
+            if (!IsFileExists(filePath)) return section2Search;
+            List<string> lines = new List<string>();
+            using (FileStream fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
+            using (var sr = new StreamReader(fs))
+            {
+                string line;
+                while ((line = sr.ReadLine()) != null) lines.Add(line);
+            }
+            foreach (string line in lines)
+            {
+                if (line.Trim().StartsWith("[") && line.Trim().EndsWith("]"))
+                {
+                    // Drops only the first and last characters of the trimmed header, e.g. "[ Main
+                    // ]" gives " Main " with the inner spaces kept.
+                    section2Search = line.Trim().Remove(line.Trim().Length - 1).Remove(0, 1);
+                }
+                else if (line.Contains(key))
+                {
+                    // The first line containing the key text ends the search, even if it is part
+                    // of a longer key or a comment. A key before any header returns defaultValue;
+                    // a key never found returns the last header in the file.
+                    return section2Search;
+                }
+            }
+            return section2Search;
+        }
+
+        public static void WriteIniValueNative(string filePath, string section, string key, string value)
+        {
+            WritePrivateProfileString(section, key, value, filePath);
+        }
+
+        public static void WriteIniValueNative(string filePath, string section, string key, string value, string comment)
+        {
+            // The comment rides in front of the key, so the API writes ";comment", a line break
+            // and "key=value" as one entry. An empty comment writes the key alone.
+            if (!string.IsNullOrEmpty(comment))
+            {
+                SanitizeComment(ref comment); // every comment line must start with ;
+                key = ";" + comment + "\r\n" + key; // \r is needed because with \n alone onboard have problems parsing the ini
+            }
+            WriteIniValueNative(filePath, section, key, value);
+        }
+
+        public static void WriteIniValue(string filePath, string section, string key, string value)
+        {
+            List<string> lines = new List<string>();
+            if (IsFileExists(filePath))
+            {
+                using (var fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
+                using (var sr = new StreamReader(fs))
+                {
+                    string line;
+                    while ((line = sr.ReadLine()) != null) lines.Add(line);
+                }
+            }
+            bool foundSection = false;
+            bool foundKey = false;
+            // Only the first matching line is rewritten; lines before the matched header are never
+            // touched.
+            for (int i = 0; i < lines.Count; i++)
+            {
+                if (lines[i].Trim().StartsWith("[") && lines[i].Trim().EndsWith("]") && lines[i].Contains(section))
+                    foundSection = true;
+                // This test also runs on the header line that just matched, so a header whose text
+                // contains the key is itself overwritten. Matching is by substring, so key "port"
+                // also replaces a "portMax=..." line.
+                if (foundSection && lines[i].Contains(key))
+                {
+                    lines[i] = key + "=" + value;
+                    foundKey = true;
+                    break;
+                }
+            }
+            // If not found, add the section and the key in this section
+            if (!foundSection)
+            {
+                // A missing or empty file starts from an empty list and ends up holding just this
+                // section and key.
+                lines.Add("[" + section + "]");
+                lines.Add(key + "=" + value);
+            }
+            // add the key in the good section
+            else if (!foundKey)
+            {
+                // Inserts right after the last header in the whole file, which is the matched
+                // section only when that section comes last. foundSection guarantees a header
+                // exists, so idx is at least 1.
+                int idx = lines.FindLastIndex(x => x.Trim().StartsWith("[") && x.Trim().EndsWith("]")) + 1;
+                lines.Insert(idx, key + "=" + value);
+            }
+
+            if (Debug)
+            {
+                string allLines = string.Join("\n", lines);
+                Console.WriteLine("Write ini file (no comment) \"" + filePath + "\" " + allLines);
+            }
+            // FileMode.Create truncates the file, and FileShare.None keeps other readers out until
+            // the whole list is written back.
+            using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var sw = new StreamWriter(fs))
+            {
+                foreach (string line in lines)
+                    sw.WriteLine(line);
+            }
+        }
+
+        public static void WriteIniValue(string filePath, string section, string key, string value, string comment)
+        {
+            List<string> lines = new List<string>();
+            if (IsFileExists(filePath))
+            {
+                using (var fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
+                using (var sr = new StreamReader(fs))
+                {
+                    string line;
+                    while ((line = sr.ReadLine()) != null) lines.Add(line);
+                }
+            }
+            bool foundSection = false;
+            bool foundKey = false;
+            for (int i = 0; i < lines.Count; i++)
+            {
+                if (lines[i].Trim().StartsWith("[") && lines[i].Trim().EndsWith("]") && lines[i].Contains(section))
+                    foundSection = true;
+                if (foundSection && lines[i].Contains(key))
+                {
+                    if (!string.IsNullOrEmpty(comment))
+                    {
+                        SanitizeComment(ref comment); // every comment line must start with ;
+                        // Comment and key share one list entry; the embedded "\r\n" splits them
+                        // into two lines when written. Comment lines already above the key stay,
+                        // so each write with a comment adds another one.
+                        lines[i] = ";" + comment + "\r\n" + key + "=" + value;
+                    }
+                    else
+                    {
+                        lines[i] = key + "=" + value;
+                    }
+                    foundKey = true;
+                    break;
+                }
+            }
+            // If not found, add the section and the key in this section
+            if (!foundSection)
+            {
+                lines.Add("[" + section + "]");
+                if (!string.IsNullOrEmpty(comment))
+                {
+                    // Only one of the three comment branches runs per call, so the comment is
+                    // prefixed only once.
+                    SanitizeComment(ref comment); // every comment line must start with ;
+                    lines.Add(";" + comment);
+                }
+                lines.Add(key + "=" + value);
+            }
+            // add the key in the good section
+            else if (!foundKey)
+            {
+                int idx = lines.FindLastIndex(x => x.Trim().StartsWith("[") && x.Trim().EndsWith("]")) + 1;
+                if (!string.IsNullOrEmpty(comment))
+                {
+                    SanitizeComment(ref comment); // every comment line must start with ;
+                    lines.Insert(idx, ";" + comment + "\r\n" + key + "=" + value); // \r is needed because with \n alone onboard have problems parsing the ini
+                }
+                else
+                {
+                    lines.Insert(idx, key + "=" + value);
+                }
+            }
+
+            if (Debug)
+            {
+                string allLines = string.Join("\n", lines);
+                Console.WriteLine("Write ini file with comment \"" + filePath + "\" " + allLines);
+            }
+            using (var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (var sw = new StreamWriter(fs))
+            {
+                foreach (string line in lines)
+                    sw.WriteLine(line);
+            }
+        }
+
+        public static void WriteAllLines(string filePath, IEnumerable<string> lines)
+        {
+            foreach (var line in lines)
+            {
+                // Splits at the first '=', so "a=b=c" writes key "a" with value "b=c". Lines
+                // without '=' are dropped, and the key is not trimmed.
+                int separatorIndex = line.IndexOf('=');
+                if (separatorIndex >= 0)
+                {
+                    string key = line.Substring(0, separatorIndex);
+                    string value = line.Substring(separatorIndex + 1);
+                    WritePrivateProfileString(null, key, value, filePath);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Verif that a file does exist
+        /// </summary>
+        /// <param name="filePath">Path to the file</param>
+        /// <returns></returns>
+        public static bool IsFileExists(string filePath)
+        {
+            return Helpers.IsFileExists(filePath);
+        }
+
+        // check if the file can be accessed now
+        public static bool IsFileAvailable(string filePath)
+        {
+            return Helpers.IsFileAvailable(filePath);
+        }
+
+        private static void SanitizeComment(ref string comment)
+        {
+            // The second replace also hits the '\n' of a CRLF, so "a\r\nb" becomes "a\r\n;;b" and
+            // "a\nb" becomes "a\n;b". The first line gets its ';' from the caller.
+            comment = comment.Replace("\r\n", "\r\n;").Replace("\n", "\n;");
+        }
+    }
+
+    /// <summary>
+    /// GalsaroIni public Extension
+    /// </summary>
+    public static class GalsaroIniFileHelpers
+    {
+        /// <summary>
+        /// Get the section name and the value of the corresponding key
+        /// </summary>
+        /// <param name="list">Dictionary</param>
+        /// <param name="key">The key to search</param>
+        /// <returns>return the section and the extracted KeyValuePair</returns>
+        public static KeyValuePair<string, GalsaroIni> GetByKey(this IDictionary<string, IEnumerable<GalsaroIni>> list, string key)
+        {
+            var keyValuePair = new KeyValuePair<string, GalsaroIni>();
+            foreach (var elem in list)
+            {
+                foreach (var t in elem.Value)
+                {
+                    // Exact, case-sensitive key comparison.
+                    if (t.GetKey() != key) continue;
+                    keyValuePair = new KeyValuePair<string, GalsaroIni>(elem.Key, t);
+                    // break leaves only the inner loop, so a key present in several sections
+                    // returns the last of them. No match returns a default pair with a null
+                    // section and a null item.
+                    break;
+                }
+            }
+
+            return keyValuePair;
+        }
+
+        /// <summary>
+        /// Get the section name and the value of the corresponding key
+        /// </summary>
+        /// <param name="list">Dictionary</param>
+        /// <param name="key">The key to search</param>
+        /// <returns>return the section and the extracted KeyValuePair</returns>
+        public static KeyValuePair<string, GalsaroIni> GetByKey(this IDictionary<string, IList<GalsaroIni>> list, string key)
+        {
+            // Same rule as the IEnumerable overload: the last section holding the key wins.
+            var keyValuePair = new KeyValuePair<string, GalsaroIni>();
+            foreach (var elem in list)
+            {
+                foreach (var t in elem.Value)
+                {
+                    if (t.GetKey() != key) continue;
+                    keyValuePair = new KeyValuePair<string, GalsaroIni>(elem.Key, t);
+                    break;
+                }
+            }
+
+            return keyValuePair;
+        }
+    }
+
+    /// <summary>
+    /// GalsaroIni helper class
+    /// </summary>
+    public class GalsaroIni
+    {
+        public string Comment { get; set; }
+        /// <summary>
+        /// The value is dynamic, so members used on it are bound at run time.
+        /// </summary>
+        public KeyValuePair<string, dynamic> KeyValuePair { get; set; }
+
+        public GalsaroIni()
+        {
+            // The default pair has a null key, so GetKey returns null until a key is set.
+            KeyValuePair = new KeyValuePair<string, dynamic>();
+        }
+
+        public GalsaroIni(string key, dynamic value)
+        {
+            KeyValuePair = new KeyValuePair<string, dynamic>(key, value);
+        }
+        public GalsaroIni(string key, dynamic value, string comment)
+        {
+            KeyValuePair = new KeyValuePair<string, dynamic>(key, value);
+            Comment = comment;
+        }
+
+        public string GetKey()
+        {
+            return KeyValuePair.Key;
+        }
+
+        public dynamic GetValue()
+        {
+            return KeyValuePair.Value;
+        }
+    }
+}
