@@ -82,8 +82,9 @@ namespace QuasaTec
             VirtualKeyboardNative.CloseVirtualKeyboard();
 
             ScanScreens();
+            if (Helpers.IsUnix()) ScanScreenUnix();
 
-            var usbDeviceIfosx = GetUsbDevices();
+            var usbDeviceIfosx = Helpers.IsUnix() ? GetUsbDevicesUnix() : GetUsbDevices();
             foreach (var item in usbDeviceIfosx) {
                 Console.WriteLine($"Device Name: {item.Name}, Product ID: {item.ProductId}, Vendor ID: {item.VendorId}");
                 Console.WriteLine($"\tDevice ID: {item.DeviceId}, PNP Device ID: {item.PnpDeviceId}, Description: {item.Description}");

@@ -293,7 +293,7 @@ namespace QuasaTec.IO
 
         public static string GetIniValue(string key, string defaultValue)
         {
-            return IniFileManager.GetIniValue(FilePath, key, defaultValue);
+            return IniFileManager.GetIniValue(GetFilePath(), key, defaultValue);
         }
 
         /// <summary>

@@ -179,10 +179,9 @@ namespace QuasaTec.IO
             {
                 if (lines[i].Trim().StartsWith("[") && lines[i].Trim().EndsWith("]") && lines[i].Contains(section))
                     foundSection = true;
-                // This test also runs on the header line that just matched, so a header whose text
-                // contains the key is itself overwritten. Matching is by substring, so key "port"
-                // also replaces a "portMax=..." line.
-                if (foundSection && lines[i].Contains(key))
+                // The header line itself is not tested for the key. Matching is by substring, so
+                // key "port" also replaces a "portMax=..." line.
+                else if (foundSection && lines[i].Contains(key))
                 {
                     lines[i] = key + "=" + value;
                     foundKey = true;
@@ -240,7 +239,7 @@ namespace QuasaTec.IO
             {
                 if (lines[i].Trim().StartsWith("[") && lines[i].Trim().EndsWith("]") && lines[i].Contains(section))
                     foundSection = true;
-                if (foundSection && lines[i].Contains(key))
+                else if (foundSection && lines[i].Contains(key))
                 {
                     if (!string.IsNullOrEmpty(comment))
                     {

@@ -239,9 +239,9 @@ namespace QuasaTec.Xaml
         private void keyboardMode_SelectionChange(object sender, SelectionChangedEventArgs e)
         {
             if (!(sender is ComboBox)) return;
-            // SelectedItem is a KeyValuePair<string, string>, so the host receives its ToString
-            // form, e.g. "[osk, On-Screen Keyboard (OSK)]", not the key alone.
-            KeyboardModeSelectionChangedEventHandler?.Invoke((sender as ComboBox).SelectedItem.ToString());
+            // SelectedItem is a KeyValuePair<string, string>; the host receives its key, e.g. "osk",
+            // the name the keyboard calls know.
+            KeyboardModeSelectionChangedEventHandler?.Invoke(((KeyValuePair<string, string>)(sender as ComboBox).SelectedItem).Key);
         }
 
         private void IncreaseButton_Click(object sender, RoutedEventArgs e)
