@@ -87,6 +87,7 @@ namespace QuasaTec.Service
         private static double _halfHeight;
         private static DateTime _gestureStartTimeSwitch;
         private static bool _stateSwitch = true;
+        private static bool _stateHoldSwitch = true;
         /// <summary>
         /// Hold length in seconds for the D+E on/off gesture; the byte type caps it at 255.
         /// </summary>
@@ -256,6 +257,7 @@ namespace QuasaTec.Service
             _stateKeyboard = true;
             _stateCalibrate = true;
             _stateSwitch = true;
+            _stateHoldSwitch = true;
         }
 
         public void Stop()
@@ -1115,7 +1117,7 @@ namespace QuasaTec.Service
         }
 
         /// <summary>
-        /// Two gestures flip IsOperationEnable, and they share the _stateSwitch flag. C with B
+        /// Two gestures flip IsOperationEnable, each with its own edge flag. C with B
         /// toggles at once. D with E toggles when both are released after being held for at least
         /// DurationSwitch seconds. With the default of 5, a release after 6 s toggles and a release
         /// after 3 s only re-arms. When an async handler is subscribed it is raised in place of the
@@ -1146,15 +1148,15 @@ namespace QuasaTec.Service
 
             if (btnE)
             {
-                if (btnD && _stateSwitch)
+                if (btnD && _stateHoldSwitch)
                 {
-                    _stateSwitch = false;
+                    _stateHoldSwitch = false;
                     // The start time is recorded on press; the length is measured only on release,
                     // using TotalSeconds with its fraction, so 4.9 s does not reach 5.
                     _gestureStartTimeSwitch = DateTime.Now;
                 }
             }
-            else if (!btnD && !_stateSwitch)
+            else if (!btnD && !_stateHoldSwitch)
             {
                 if ((DateTime.Now - _gestureStartTimeSwitch).TotalSeconds >= DurationSwitch)
                 {
@@ -1170,7 +1172,7 @@ namespace QuasaTec.Service
                     if (Debug) Console.WriteLine(Resources.GalsaroBackgroundService_OnReadDataString_Gesture_recognized__Hold_for_val_seconds, DurationSwitch);
                 }
                 // Re-armed after any release, whether or not the hold was long enough.
-                _stateSwitch = true;
+                _stateHoldSwitch = true;
             }
         }
 
@@ -1203,13 +1205,13 @@ namespace QuasaTec.Service
 
             if (btnE)
             {
-                if (btnD && _stateSwitch)
+                if (btnD && _stateHoldSwitch)
                 {
-                    _stateSwitch = false;
+                    _stateHoldSwitch = false;
                     _gestureStartTimeSwitch = DateTime.Now;
                 }
             }
-            else if (!btnD && !_stateSwitch)
+            else if (!btnD && !_stateHoldSwitch)
             {
                 if ((DateTime.Now - _gestureStartTimeSwitch).TotalSeconds >= DurationSwitch)
                 {
@@ -1224,7 +1226,7 @@ namespace QuasaTec.Service
                     }
                     if (Debug) Console.WriteLine( Resources.GalsaroBackgroundService_OnReadDataString_Gesture_recognized__Hold_for_val_seconds, DurationSwitch);
                 }
-                _stateSwitch = true;
+                _stateHoldSwitch = true;
             }
         }
 

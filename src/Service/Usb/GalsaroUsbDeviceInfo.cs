@@ -142,14 +142,18 @@ namespace QuasaTec.Service.Usb {
                 (!linkedList.Any() || linkedList.First() == null) ||
                 galsaroUsbDeviceInfos is System.Collections.ObjectModel.ObservableCollection<GalsaroUsbDeviceInfo>
                     obsCollection && (!obsCollection.Any() || obsCollection.First() == null)) return false;
-            // The running result starts at true. Each device's hex match is folded in with
-            // compare, or ANDed when compare is null, so without a combiner every listed device
-            // must match.
+            // The running result starts at the first device's hex match. Each further match is
+            // folded in with compare, or ANDed when compare is null, so without a combiner every
+            // listed device must match, and with (prev, next) => prev | next one is enough.
+            var first = true;
             foreach (var galsaroUsbDeviceInfo in galsaroUsbDeviceInfos) {
-                if (compare != null)
+                if (first)
+                    checker = deviceId.Contains(galsaroUsbDeviceInfo, true);
+                else if (compare != null)
                     checker = compare(checker, deviceId.Contains(galsaroUsbDeviceInfo, true));
                 else
                     checker = checker & deviceId.Contains(galsaroUsbDeviceInfo);
+                first = false;
             }
 
             return checker;
