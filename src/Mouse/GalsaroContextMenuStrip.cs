@@ -9,13 +9,10 @@ namespace QuasaTec.Mouse
     /// </summary>
     public class GalsaroContextMenuStrip : ContextMenuStrip
     {
-        public ToolStripItem SettingsItem { get; }
-        public ToolStripItem QuitItem { get; }
-
         public GalsaroContextMenuStrip(EventHandler onSettings, EventHandler onQuit)
         {
-            SettingsItem = Items.Add(Resources.GalsaroContextMenuStrip_Settings, null, onSettings);
-            QuitItem = Items.Add(Resources.GalsaroContextMenuStrip_Quit, null, onQuit);
+            Items.Add(Resources.GalsaroContextMenuStrip_Settings, null, onSettings);
+            Items.Add(Resources.GalsaroContextMenuStrip_Quit, null, onQuit);
         }
     }
 }

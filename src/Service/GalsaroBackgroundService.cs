@@ -345,21 +345,22 @@ namespace QuasaTec.Service
                 case CONTINUITY_MODE_WHILE_ADVANCED:
                     {
                         AdaptScreenResolution();
-                        DateTime startTime = DateTime.Now;
                         TimeSpan duration = TimeSpan.FromMilliseconds(1000);
 
                         while (!CancellationPending)
                         {
+                            DateTime startTime = DateTime.Now;
                             DoPrimaryWork();
                             TimeSpan operationDuration = DateTime.Now - startTime;
                             TimeSpan remainingTime = duration - operationDuration;
 
-                            if (CancellationPending || remainingTime < TimeSpan.Zero)
+                            if (CancellationPending)
                                 break;
 
                             // A predicate that never turns true makes SpinUntil simply wait out
-                            // remainingTime.
-                            SpinWait.SpinUntil(() => false, remainingTime);
+                            // remainingTime; a pass that took the whole second waits no more.
+                            if (remainingTime > TimeSpan.Zero)
+                                SpinWait.SpinUntil(() => false, remainingTime);
                         }
                         break;
                     }

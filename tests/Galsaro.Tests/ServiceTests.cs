@@ -211,17 +211,20 @@ namespace QuasaTec.Tests
         }
 
         [Fact]
-        public void RunningServiceReadsTheScreenResolution()
+        public void RunningServiceReadsTheScreenResolutionAndPollsUntilClosed()
         {
             GalsaroBackgroundService service = GalsaroBackgroundService.GetInstanceAndRun();
             try
             {
                 Assert.True(WaitFor(() => service.ScreenWidth == 1280 && service.ScreenHeight == 1024));
+                // The worker keeps polling for the device, once a second, until it is closed.
+                Assert.False(WaitFor(() => !service.IsBusy, 2500));
             }
             finally
             {
                 service.Close();
             }
+            Assert.True(WaitFor(() => !service.IsBusy));
         }
     }
 }

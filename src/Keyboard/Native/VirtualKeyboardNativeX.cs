@@ -216,9 +216,10 @@ namespace QuasaTec.Keyboard.Native
             var results = string.Empty;
             if (!string.IsNullOrEmpty(virtualKeyboardProcessName))
             {
-                // pgrep treats the name as a pattern over process names and prints one PID per
-                // match, so a partial name also counts as active.
-                var processes = new ProcessStartInfo("pgrep", virtualKeyboardProcessName) { RedirectStandardOutput = true, UseShellExecute = false };
+                // pgrep -f treats the name as a pattern over whole command lines, since process
+                // names are cut to 15 characters and "matchbox-keyboard" would never match them. It
+                // prints one PID per match, so a partial name also counts as active.
+                var processes = new ProcessStartInfo("pgrep", "-f " + virtualKeyboardProcessName) { RedirectStandardOutput = true, UseShellExecute = false };
                 var process = Process.Start(processes);
                 results = process?.StandardOutput.ReadToEnd();
                 process?.WaitForExit();
