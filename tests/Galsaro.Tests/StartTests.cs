@@ -79,6 +79,13 @@ namespace QuasaTec.Tests
         [Fact]
         public void DebugRunPrintsTheDiagnostics()
         {
+            string device = Path.Combine(_directory, "usb", "1-1");
+            Directory.CreateDirectory(device);
+            File.WriteAllText(Path.Combine(device, "idVendor"), "10c4\n");
+            File.WriteAllText(Path.Combine(device, "idProduct"), "ea60\n");
+            File.WriteAllText(Path.Combine(device, "product"), "USB to UART\n");
+            Environment.SetEnvironmentVariable("USB_SYSFS_DIR", Path.Combine(_directory, "usb"));
+            UseWmiInstances("[Win32_USBDevice]", @"DeviceID=USB\VID_10C4&PID_EA60\0001");
             var output = new StringBuilder();
             using (Process program = StartProgram("--debug", output))
             {
@@ -89,6 +96,8 @@ namespace QuasaTec.Tests
             Assert.Contains("Resolution: 1280x1024", output.ToString());
             Assert.Contains("File path: " + Path.Combine(_directory, "config.ini"), output.ToString());
             Assert.Contains("Display Size is 1280 x 1024", output.ToString());
+            Assert.Contains("VID: 10C4", output.ToString());
+            Assert.Contains("Device Name: USB to UART, Product ID: 60000, Vendor ID: 4292", output.ToString());
         }
     }
 }
