@@ -87,8 +87,6 @@ namespace QuasaTec.Tests
                 form.MouseUp += (sender, e) => events.Add("up " + e.Button);
                 form.Show();
                 Assert.True(WaitFor(() => form.Visible && form.IsHandleCreated));
-                _service.ScreenWidth = 1000;
-                _service.ScreenHeight = 800;
 
                 // Angles 0;0 put the cursor at (500, 400), inside the window.
                 _service.OnReadDataString("0;0;1;0;0;0;0");
