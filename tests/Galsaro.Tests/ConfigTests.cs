@@ -14,6 +14,8 @@ namespace QuasaTec.Tests
         private readonly string _directory = NewDirectory();
         private string ConfigFile => Path.Combine(_directory, "config.ini");
 
+        public ConfigTests() => StopConfigWatcher();
+
         public void Dispose() => _service.Close();
 
         [Fact]
@@ -54,6 +56,8 @@ namespace QuasaTec.Tests
         public void ReloadsTheConfigWhenTheFileChanges()
         {
             new GalsaroIniFileManager(_service, _directory, "config.ini");
+            // Mono's watcher takes its first look at the folder on a thread of its own.
+            System.Threading.Thread.Sleep(1000);
 
             IniFileManager.WriteIniValue(ConfigFile, "IMU Settings", "PitchMax", "40");
 

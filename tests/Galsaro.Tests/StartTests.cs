@@ -18,6 +18,7 @@ namespace QuasaTec.Tests
         {
             Environment.SetEnvironmentVariable("WMI_INSTANCES_FILE", null);
             KeyboardTests.CloseKeyboards();
+            StopConfigWatcher();
         }
 
         public void Dispose() => KeyboardTests.CloseKeyboards();

@@ -37,6 +37,18 @@ namespace QuasaTec.Tests
             return true;
         }
 
+        /// <summary>
+        /// The config watcher and path are static: a change seen in an earlier test's folder would
+        /// Sync the next test's file while it is being written. Stops the watcher and lets a Sync
+        /// already under way end.
+        /// </summary>
+        public static void StopConfigWatcher()
+        {
+            QuasaTec.IO.GalsaroIniFileManager.Watcher?.Dispose();
+            QuasaTec.IO.GalsaroIniFileManager.Watcher = null;
+            Thread.Sleep(500);
+        }
+
         public static string NewDirectory()
         {
             string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
