@@ -116,25 +116,25 @@ namespace QuasaTec.Misc
         // ReSharper disable once InconsistentNaming
         public static bool Equals<TKey, TValue>(this IDictionary<TKey, TValue> dictionary1, IDictionary<TKey, TValue> dictionary2)
         {
-            // Returns true when the dictionaries differ in count, keys or values, and false when
-            // they match. Values in dictionary1 must not be null, since value.Equals is called on
-            // them.
+            // Returns true when the dictionaries match in count, keys and values, and false at the
+            // first difference. Values in dictionary1 must not be null, since value.Equals is called
+            // on them.
             if (dictionary1.Count != dictionary2.Count)
-                return true;
+                return false;
 
             foreach (var pair in dictionary1)
             {
                 var key = pair.Key;
                 var value = pair.Value;
                 if (!dictionary2.ContainsKey(key))
-                    return true;
+                    return false;
 
                 var otherValue = dictionary2[key];
                 if (!value.Equals(otherValue))
-                    return true;
+                    return false;
             }
 
-            return false;
+            return true;
         }
     }
 }

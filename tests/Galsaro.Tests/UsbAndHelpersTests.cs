@@ -83,12 +83,13 @@ namespace QuasaTec.Tests
         }
 
         [Fact]
-        public void DictionaryEqualsTellsWhetherTheyDiffer()
+        public void DictionaryEqualsIsTrueOnlyWhenCountKeysAndValuesMatch()
         {
             var first = new Dictionary<string, int> { { "a", 1 } };
-            Assert.False(Helpers.Equals(first, new Dictionary<string, int> { { "a", 1 } }));
-            Assert.True(Helpers.Equals(first, new Dictionary<string, int> { { "a", 2 } }));
-            Assert.True(Helpers.Equals(first, new Dictionary<string, int> { { "b", 1 } }));
+            Assert.True(Helpers.Equals(first, new Dictionary<string, int> { { "a", 1 } }));
+            Assert.False(Helpers.Equals(first, new Dictionary<string, int> { { "a", 2 } }));
+            Assert.False(Helpers.Equals(first, new Dictionary<string, int> { { "b", 1 } }));
+            Assert.False(Helpers.Equals(first, new Dictionary<string, int> { { "a", 1 }, { "b", 2 } }));
         }
     }
 }
