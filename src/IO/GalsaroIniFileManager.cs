@@ -142,8 +142,9 @@ namespace QuasaTec.IO
             if (DirectoryPath == null || string.IsNullOrEmpty(DirectoryPath))
             {
                 // With an empty DirectoryPath, GetFilePath returns FilePath alone, so the
-                // directory comes from FilePath itself.
-                DirectoryPath = Path.GetDirectoryName(GetFilePath());
+                // directory comes from FilePath itself; a plain file name lies in the current one.
+                var directoryPath = Path.GetDirectoryName(GetFilePath());
+                DirectoryPath = string.IsNullOrEmpty(directoryPath) ? Environment.CurrentDirectory : directoryPath;
             }
 
             if (Debug)
@@ -165,6 +166,8 @@ namespace QuasaTec.IO
             {
                 Watcher.Path = DirectoryPath;
                 Watcher.Filter = Path.GetFileName(GetFilePath());
+                // Removed before being added, so a second manager does not Sync twice per change.
+                Watcher.Changed -= OnIniFileChanged;
                 Watcher.Changed += OnIniFileChanged;
                 Watcher.EnableRaisingEvents = true;
             }

@@ -10,8 +10,8 @@ namespace QuasaTec.IO
 {
     /// <summary>
     /// Reads and writes INI files either through the Win32 profile API (the Native methods) or by
-    /// rewriting the whole file as text. The text methods find sections and keys by substring
-    /// before any exact check.
+    /// rewriting the whole file as text. The text methods find sections by substring and keys by
+    /// their exact name, within the matched section only.
     /// </summary>
     public class IniFileManager
     {
@@ -52,7 +52,7 @@ namespace QuasaTec.IO
             var section2Search = defaultValue;   // if the key is not found we give back the default value
             if (!IsFileExists(filePath)) return section2Search;
             var lines = new List<string>();
-            using (var fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
+            using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
             using (var sr = new StreamReader(fs))
             {
                 string line;
@@ -62,16 +62,13 @@ namespace QuasaTec.IO
             foreach (var line in lines)
             {
                 // The section test is a substring match, so section "Key" also matches "[Keys]".
-                // found is never cleared, so once a header matches, keys in every later section
-                // are searched too.
-                if (line.Trim().StartsWith("[") && line.Trim().EndsWith("]") && line.Contains(section))
-                    found = true;
+                // Each header sets found anew, so only the keys of a matching section are searched.
+                if (line.Trim().StartsWith("[") && line.Trim().EndsWith("]"))
+                    found = line.Contains(section);
                 else if (found && line.Contains(key))
                 {
-                    var tabKeyValue = line.Split('='); // get the key and value in an undetermined size array
-                    // A value containing '=' splits into more than two parts and is skipped, so
-                    // such a key falls back to defaultValue.
-                    if (tabKeyValue.Length == 2) // Normal case: we have only one sign "="
+                    var tabKeyValue = line.Split(new[] { '=' }, 2); // split at the first "=" only, so a value may hold "="
+                    if (tabKeyValue.Length == 2) // Normal case: we have a sign "="
                     {
                         if (tabKeyValue[0].Trim() != key) continue; // we don't have really found, this comparison is for example from websocket and websocketserver
                         section2Search = tabKeyValue[1].Trim(); // trim eliminates the spaces before and after the value
@@ -87,7 +84,7 @@ namespace QuasaTec.IO
             var section2Search = defaultValue;   // if the key is not found we give back the default value
             if (!IsFileExists(filePath)) return section2Search;
             var lines = new List<string>();
-            using (var fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
+            using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
             using (var sr = new StreamReader(fs))
             {
                 string line;
@@ -95,13 +92,13 @@ namespace QuasaTec.IO
             }
             foreach (var line in lines)
             {
-                // A bracket at either edge is enough to skip the line, so a key=value line ending
-                // with ']' is ignored.
-                if (line.Trim().StartsWith("[") || line.Trim().EndsWith("]")) continue;
+                // Only a line with a bracket at both edges is a header, so a key=value line ending
+                // with ']' is still read.
+                if (line.Trim().StartsWith("[") && line.Trim().EndsWith("]")) continue;
                 // bypass section line because we are looking in all sections instead of one
                 if (!line.Contains('=') || !line.Contains(key)) continue;
-                var tabKeyValue = line.Split('='); // get the key and value in an undetermined size array
-                if (tabKeyValue.Length != 2) continue;  // we don't have only one "="
+                var tabKeyValue = line.Split(new[] { '=' }, 2); // split at the first "=" only, so a value may hold "="
+                if (tabKeyValue.Length != 2) continue;  // we don't have a "="
                 if (tabKeyValue[0].Trim() != key) continue; // we don't have really found, this comparison is for example from websocket and websocketserver
                 section2Search = tabKeyValue[1].Trim(); // trim eliminates the spaces before and after the value
                 break; // We take the first occurrence
@@ -117,7 +114,7 @@ namespace QuasaTec.IO
             string section2Search = defaultValue;
             if (!IsFileExists(filePath)) return section2Search;
             List<string> lines = new List<string>();
-            using (FileStream fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
+            using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
             using (var sr = new StreamReader(fs))
             {
                 string line;
@@ -131,15 +128,15 @@ namespace QuasaTec.IO
                     // ]" gives " Main " with the inner spaces kept.
                     section2Search = line.Trim().Remove(line.Trim().Length - 1).Remove(0, 1);
                 }
-                else if (line.Contains(key))
+                else if (line.Split('=')[0].Trim() == key)
                 {
-                    // The first line containing the key text ends the search, even if it is part
-                    // of a longer key or a comment. A key before any header returns defaultValue;
-                    // a key never found returns the last header in the file.
+                    // The first line whose key is exactly this one ends the search. A key before
+                    // any header returns defaultValue.
                     return section2Search;
                 }
             }
-            return section2Search;
+            // A key never found returns defaultValue, not the last header in the file.
+            return defaultValue;
         }
 
         public static void WriteIniValueNative(string filePath, string section, string key, string value)
@@ -150,8 +147,10 @@ namespace QuasaTec.IO
         public static void WriteIniValueNative(string filePath, string section, string key, string value, string comment)
         {
             // The comment rides in front of the key, so the API writes ";comment", a line break
-            // and "key=value" as one entry. An empty comment writes the key alone.
-            if (!string.IsNullOrEmpty(comment))
+            // and "key=value" as one entry. An empty comment writes the key alone, and so does a
+            // key already in the section (only a missing key reads back each of two defaults):
+            // the API would never find "key" under the longer name and would add it again.
+            if (!string.IsNullOrEmpty(comment) && GetIniValueNative(filePath, section, key, "0") != GetIniValueNative(filePath, section, key, "1"))
             {
                 SanitizeComment(ref comment); // every comment line must start with ;
                 key = ";" + comment + "\r\n" + key; // \r is needed because with \n alone onboard have problems parsing the ini
@@ -177,11 +176,15 @@ namespace QuasaTec.IO
             // touched.
             for (int i = 0; i < lines.Count; i++)
             {
-                if (lines[i].Trim().StartsWith("[") && lines[i].Trim().EndsWith("]") && lines[i].Contains(section))
-                    foundSection = true;
-                // The header line itself is not tested for the key. Matching is by substring, so
-                // key "port" also replaces a "portMax=..." line.
-                else if (foundSection && lines[i].Contains(key))
+                if (lines[i].Trim().StartsWith("[") && lines[i].Trim().EndsWith("]"))
+                {
+                    // The matched section ends at the next header; a key further down is another's.
+                    if (foundSection) break;
+                    foundSection = lines[i].Contains(section);
+                }
+                // The header line itself is not tested for the key. The key must match exactly, so
+                // key "port" leaves a "portMax=..." line alone.
+                else if (foundSection && lines[i].Split('=')[0].Trim() == key)
                 {
                     lines[i] = key + "=" + value;
                     foundKey = true;
@@ -199,10 +202,9 @@ namespace QuasaTec.IO
             // add the key in the good section
             else if (!foundKey)
             {
-                // Inserts right after the last header in the whole file, which is the matched
-                // section only when that section comes last. foundSection guarantees a header
-                // exists, so idx is at least 1.
-                int idx = lines.FindLastIndex(x => x.Trim().StartsWith("[") && x.Trim().EndsWith("]")) + 1;
+                // Inserts right after the matched section's header, the first one holding the
+                // section name. foundSection guarantees it exists, so idx is at least 1.
+                int idx = lines.FindIndex(x => x.Trim().StartsWith("[") && x.Trim().EndsWith("]") && x.Contains(section)) + 1;
                 lines.Insert(idx, key + "=" + value);
             }
 
@@ -237,9 +239,12 @@ namespace QuasaTec.IO
             bool foundKey = false;
             for (int i = 0; i < lines.Count; i++)
             {
-                if (lines[i].Trim().StartsWith("[") && lines[i].Trim().EndsWith("]") && lines[i].Contains(section))
-                    foundSection = true;
-                else if (foundSection && lines[i].Contains(key))
+                if (lines[i].Trim().StartsWith("[") && lines[i].Trim().EndsWith("]"))
+                {
+                    if (foundSection) break;
+                    foundSection = lines[i].Contains(section);
+                }
+                else if (foundSection && lines[i].Split('=')[0].Trim() == key)
                 {
                     if (!string.IsNullOrEmpty(comment))
                     {
@@ -273,7 +278,7 @@ namespace QuasaTec.IO
             // add the key in the good section
             else if (!foundKey)
             {
-                int idx = lines.FindLastIndex(x => x.Trim().StartsWith("[") && x.Trim().EndsWith("]")) + 1;
+                int idx = lines.FindIndex(x => x.Trim().StartsWith("[") && x.Trim().EndsWith("]") && x.Contains(section)) + 1;
                 if (!string.IsNullOrEmpty(comment))
                 {
                     SanitizeComment(ref comment); // every comment line must start with ;
@@ -300,16 +305,21 @@ namespace QuasaTec.IO
 
         public static void WriteAllLines(string filePath, IEnumerable<string> lines)
         {
+            // A "[name]" line names the section of the key=value lines after it; before any, the
+            // section is null and the profile API stores nothing.
+            string section = null;
             foreach (var line in lines)
             {
-                // Splits at the first '=', so "a=b=c" writes key "a" with value "b=c". Lines
+                // Splits at the first '=', so "a=b=c" writes key "a" with value "b=c". Other lines
                 // without '=' are dropped, and the key is not trimmed.
                 int separatorIndex = line.IndexOf('=');
-                if (separatorIndex >= 0)
+                if (line.Trim().StartsWith("[") && line.Trim().EndsWith("]"))
+                    section = line.Trim().Trim('[', ']');
+                else if (separatorIndex >= 0)
                 {
                     string key = line.Substring(0, separatorIndex);
                     string value = line.Substring(separatorIndex + 1);
-                    WritePrivateProfileString(null, key, value, filePath);
+                    WritePrivateProfileString(section, key, value, filePath);
                 }
             }
         }

@@ -65,20 +65,42 @@ namespace QuasaTec.Tests
         }
 
         [Fact]
+        public void APlainFileNameIsWatchedInTheCurrentDirectory()
+        {
+            string current = System.Environment.CurrentDirectory;
+            System.Environment.CurrentDirectory = _directory;
+            try
+            {
+                new GalsaroIniFileManager(_service, "", "config.ini");
+                Assert.Equal(_directory, GalsaroIniFileManager.Watcher.Path);
+            }
+            finally
+            {
+                System.Environment.CurrentDirectory = current;
+            }
+        }
+
+        [Fact]
         public void TextCallsReadWriteAndFindSections()
         {
             File.WriteAllLines(ConfigFile, new[] { "[Main]", "port=1", "portMax=2", "[Keys]", "key=a=b", "websocketserver=x", "websocket=y" });
 
             Assert.Equal("2", IniFileManager.GetIniValue(ConfigFile, "Main", "portMax", "d"));
-            Assert.Equal("d", IniFileManager.GetIniValue(ConfigFile, "Keys", "key", "d"));
+            Assert.Equal("a=b", IniFileManager.GetIniValue(ConfigFile, "Keys", "key", "d"));
+            Assert.Equal("d", IniFileManager.GetIniValue(ConfigFile, "Main", "websocket", "d"));
             Assert.Equal("y", IniFileManager.GetIniValue(ConfigFile, "websocket", "d"));
+            Assert.Equal("a=b", IniFileManager.GetIniValue(ConfigFile, "key", "d"));
             Assert.Equal("Keys", IniFileManager.GetSectionName(ConfigFile, "websocket"));
+            Assert.Null(IniFileManager.GetSectionName(ConfigFile, "missing"));
             Assert.Equal("d", IniFileManager.GetIniValue(Path.Combine(_directory, "missing.ini"), "port", "d"));
 
+            IniFileManager.WriteIniValue(ConfigFile, "Keys", "websocket", "z");
+            IniFileManager.WriteIniValue(ConfigFile, "Main", "key", "k");
             IniFileManager.WriteIniValue(ConfigFile, "Main", "port", "5");
+            IniFileManager.WriteIniValue(ConfigFile, "Main", "websocket", "w", "note");
             IniFileManager.WriteIniValue(ConfigFile, "New", "k", "v", "first\nsecond");
 
-            Assert.Equal(new[] { "[Main]", "port=5", "portMax=2", "[Keys]", "key=a=b", "websocketserver=x", "websocket=y", "[New]", ";first", ";second", "k=v" },
+            Assert.Equal(new[] { "[Main]", ";note", "websocket=w", "key=k", "port=5", "portMax=2", "[Keys]", "key=a=b", "websocketserver=x", "websocket=z", "[New]", ";first", ";second", "k=v" },
                 File.ReadAllLines(ConfigFile));
         }
 
@@ -87,12 +109,15 @@ namespace QuasaTec.Tests
         {
             IniFileManager.WriteIniValueNative(ConfigFile, "Section", "Key", "Value");
             IniFileManager.WriteIniValueNative(ConfigFile, "Section", "Other", "1", "note");
+            IniFileManager.WriteIniValueNative(ConfigFile, "Section", "Other", "2", "note");
+            IniFileManager.WriteAllLines(ConfigFile, new[] { "[Lines]", "a=b=c" });
 
             Assert.Equal("Value", IniFileManager.GetIniValueNative(ConfigFile, "section", "key"));
             Assert.Equal("Val", IniFileManager.GetIniValueNative(ConfigFile, "Section", "Key", 4));
-            Assert.Equal("1", IniFileManager.GetIniValueNative(ConfigFile, "Section", "Other"));
+            Assert.Equal("2", IniFileManager.GetIniValueNative(ConfigFile, "Section", "Other"));
             Assert.Equal("d", IniFileManager.GetIniValueNative(ConfigFile, "Section", "Missing", "d"));
-            Assert.Contains(";note", File.ReadAllLines(ConfigFile));
+            Assert.Single(File.ReadAllLines(ConfigFile), ";note");
+            Assert.Equal("b=c", IniFileManager.GetIniValueNative(ConfigFile, "Lines", "a"));
         }
 
         [Fact]
