@@ -42,6 +42,10 @@ namespace QuasaTec.Service
         private List<ManagementObject> _devices;
         private readonly char _delimiter = ';';
         private SerialPort _currentPort;
+        /// <summary>
+        /// Held by each scan, so a device arrival and the worker never scan at the same time.
+        /// </summary>
+        private readonly object _scanLock = new object();
 
         /// <summary>
         /// Selects the OnDoWork loop; WHILE_ADVANCED by default.
@@ -129,6 +133,11 @@ namespace QuasaTec.Service
         /// static, so it applies to every instance.
         /// </summary>
         public static bool UsingDisposable = true;
+
+        /// <summary>
+        /// Milliseconds DoScan waits for a candidate's first line.
+        /// </summary>
+        public static int ScanReadTimeout = 2000;
 
         public static bool Debug
         {
@@ -250,7 +259,8 @@ namespace QuasaTec.Service
         public static void ResetClickState()
         {
             // The flags are static, so this re-arms every edge-triggered action for all instances.
-            // It sends no button event.
+            // Its only button event releases a left button still held for a drag.
+            if (!_stateHoldLeftClick) UserInputPointer.LeftClickUp();
             _stateLeftClick = true;
             _stateRightClick = true;
             _stateHoldLeftClick = true;
@@ -273,22 +283,25 @@ namespace QuasaTec.Service
         public void OnDeviceArrived(string deviceId, ManagementBaseObject obj)
         {
             // The ordering of the Windows events may cause the server to find the wrong device
-            if (_currentPort == null || !_currentPort.IsOpen)
+            lock (_scanLock)
             {
-                // Rescans only while no port is open, so another device arriving does not disturb
-                // a live connection.
-                _devices = GetManagementObjectAll(GalsaroUsbDeviceInfos);
-                ManagementObject device = Device;
-                DoScan(ref _devices, ref device, BaudRate, this);
-                Device = device;
-
-                if (Device != null)
-                    OnFound(device, BaudRate);
-
-                if (UsingDisposable)
+                if (_currentPort == null || !_currentPort.IsOpen)
                 {
-                    DisposeManagementObjects(_devices);
-                    device?.Dispose();
+                    // Rescans only while no port is open, so another device arriving does not disturb
+                    // a live connection.
+                    _devices = GetManagementObjectAll(GalsaroUsbDeviceInfos);
+                    ManagementObject device = Device;
+                    DoScan(ref _devices, ref device, BaudRate, this);
+                    Device = device;
+
+                    if (Device != null)
+                        OnFound(device, BaudRate);
+
+                    if (UsingDisposable)
+                    {
+                        DisposeManagementObjects(_devices);
+                        device?.Dispose();
+                    }
                 }
             }
         }
@@ -329,6 +342,9 @@ namespace QuasaTec.Service
                         // cancellation is pending, so this mode loops as a chain of runs.
                         DoPrimaryWork();
                         if (Debug) Console.WriteLine("Do work in the background: worker loop");
+                        // CancellationPending is cleared again before OnRunWorkerCompleted runs,
+                        // so a cancellation is handed on as e.Cancelled.
+                        e.Cancel = CancellationPending;
                         break;
                     }
 
@@ -372,7 +388,7 @@ namespace QuasaTec.Service
         {
             base.OnRunWorkerCompleted(e);
             if (ContinuityMode == CONTINUITY_MODE_WORKER)
-                if (!CancellationPending)
+                if (!e.Cancelled)
                     RunWorkerAsync();
         }
 
@@ -387,20 +403,23 @@ namespace QuasaTec.Service
             }
             // A null port means no device has been found yet. A closed port means it was lost,
             // closed after a mismatch or failed to open. Both cases trigger a fresh scan.
-            if (_currentPort == null || !_currentPort.IsOpen)
+            lock (_scanLock)
             {
-                _devices = GetManagementObjectAll(GalsaroUsbDeviceInfos);
-                ManagementObject device = Device;
-                DoScan(ref _devices, ref device, BaudRate, this);
-                Device = device;
-
-                if (Device != null)
-                    OnFound(device, BaudRate);
-
-                if (UsingDisposable)
+                if (_currentPort == null || !_currentPort.IsOpen)
                 {
-                    DisposeManagementObjects(_devices);
-                    device?.Dispose();
+                    _devices = GetManagementObjectAll(GalsaroUsbDeviceInfos);
+                    ManagementObject device = Device;
+                    DoScan(ref _devices, ref device, BaudRate, this);
+                    Device = device;
+
+                    if (Device != null)
+                        OnFound(device, BaudRate);
+
+                    if (UsingDisposable)
+                    {
+                        DisposeManagementObjects(_devices);
+                        device?.Dispose();
+                    }
                 }
             }
         }
@@ -533,7 +552,9 @@ namespace QuasaTec.Service
         protected override void Dispose(bool disposing)
         {
             // Release unmanaged resources. If disposing is true,
-            // release managed resources too.
+            // release managed resources too: Close closes the port and detaches the watcher and
+            // display handlers, which would otherwise keep this instance alive.
+            if (disposing) Close();
             Device?.Dispose();
             DisposeManagementObjects(_devices);
             // Call base class implementation.
@@ -553,13 +574,14 @@ namespace QuasaTec.Service
 
         /// <summary>
         /// Takes the text from the last "(COM" in Caption and strips the parentheses, so "USB
-        /// Serial Device (COM7)" gives "COM7". A caption without "(COM" makes LastIndexOf return
-        /// -1, and Substring then throws. The object passed in is disposed before returning.
+        /// Serial Device (COM7)" gives "COM7". A caption without "(COM", such as a composite
+        /// device's parent entry, gives null. The object passed in is disposed before returning.
         /// </summary>
         public static string GetPortName(ManagementObject managementObject)
         {
             string caption = (string)managementObject.GetPropertyValue("Caption");
-            string portName = caption.Substring(caption.LastIndexOf("(COM", StringComparison.Ordinal)).Replace("(", string.Empty).Replace(")", string.Empty);
+            int portIndex = caption?.LastIndexOf("(COM", StringComparison.Ordinal) ?? -1;
+            string portName = portIndex < 0 ? null : caption.Substring(portIndex).Replace("(", string.Empty).Replace(")", string.Empty);
             managementObject.Dispose();
             return portName;
         }
@@ -1331,10 +1353,11 @@ namespace QuasaTec.Service
                 if (_stateHoldLeftClick)
                 {
                     await UserInputPointerAsync.LeftClickDown();
+                    // Cleared before the wait, so lines arriving meanwhile do not press again.
+                    _stateHoldLeftClick = false;
                     // Awaiting here pauses this line's pipeline for HoldDelay milliseconds, 2000
                     // by default, before the switch step runs.
                     await Task.Delay(HoldDelay);
-                    _stateHoldLeftClick = false;
                 }
             }
             else if (!_stateHoldLeftClick)
@@ -1403,19 +1426,20 @@ namespace QuasaTec.Service
         }
         /// <summary>
         /// Tries each candidate in list order. It opens the candidate at baudRate, reads one line
-        /// and keeps the first one whose line passes OnMatch. ReadLine waits for a newline and
-        /// SerialPort's default read timeout is infinite, so a silent candidate holds the scan
-        /// here. An UnauthorizedAccessException, as for a port already opened elsewhere, ends the
-        /// whole scan instead of moving to the next candidate. Other exceptions from Open propagate
-        /// to the caller.
+        /// and keeps the first one whose line passes OnMatch. A candidate without a port is skipped,
+        /// and one that sends no line within ScanReadTimeout milliseconds, or a line that does not
+        /// match, is closed before the next is tried. An UnauthorizedAccessException, as for a port
+        /// already opened elsewhere, ends the whole scan instead of moving to the next candidate.
+        /// Other exceptions from Open propagate to the caller.
         /// </summary>
         public static void DoScan(ref List<ManagementObject> devices, ref ManagementObject device, int baudRate, IOnGalsaroDeviceScanMatch onGalsaroDeviceScanMatch)
         {
             foreach (ManagementObject arduinoDevice in devices)
             {
-                if (arduinoDevice != null)
+                string portName = arduinoDevice != null ? GetPortName(arduinoDevice) : null;
+                if (portName != null)
                 {
-                    SerialPort port = new SerialPort(GetPortName(arduinoDevice), baudRate);
+                    SerialPort port = new SerialPort(portName, baudRate) { ReadTimeout = ScanReadTimeout };
                     try
                     {
                         port.Open();
@@ -1434,7 +1458,16 @@ namespace QuasaTec.Service
                     {
                         throw new ArgumentNullException(nameof(onGalsaroDeviceScanMatch));
                     }
-                    if (port.IsOpen && onGalsaroDeviceScanMatch.OnMatch(port.ReadLine(), port))
+                    string dataLine = null;
+                    try
+                    {
+                        if (port.IsOpen) dataLine = port.ReadLine();
+                    }
+                    catch (TimeoutException e)
+                    {
+                        if (Debug) Console.WriteLine("Failed (TimeoutException): " + e.Message);
+                    }
+                    if (dataLine != null && onGalsaroDeviceScanMatch.OnMatch(dataLine, port))
                     {
                         // device is the only output; when no candidate matches, it keeps the value
                         // passed in.
@@ -1447,7 +1480,8 @@ namespace QuasaTec.Service
                         }
                         return;
                     }
-
+                    port.Close();
+                    if (UsingDisposable) port.Dispose();
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using QuasaTec.Properties;
@@ -46,10 +47,10 @@ namespace QuasaTec.Service {
         }
 
         /// <summary>
-        /// Both strings are parsed as decimal numbers, so hex text such as "10C4" throws
-        /// FormatException before any constructor body runs.
+        /// Both strings are parsed as hexadecimal numbers, the form USB ids are written in, so
+        /// "10C4" gives 0x10C4.
         /// </summary>
-        public GalsaroManagementEventWatcher(string vid, string pid) : this(int.Parse(vid), int.Parse(pid)) { }
+        public GalsaroManagementEventWatcher(string vid, string pid) : this(int.Parse(vid, NumberStyles.HexNumber), int.Parse(pid, NumberStyles.HexNumber)) { }
 
         /// <summary>
         /// This overload chains to the query constructor and skips the parameterless one, so the
@@ -152,7 +153,7 @@ namespace QuasaTec.Service {
                     }
                     catch (ManagementException exception) {
                         if (Debug)
-                            Console.WriteLine(@"Unknown error during device arrival :" + exception.Message + @" \r\n " +
+                            Console.WriteLine(@"Unknown error during device arrival :" + exception.Message + " \r\n " +
                                               exception.StackTrace);
                     }
 
@@ -175,7 +176,7 @@ namespace QuasaTec.Service {
                     }
                     catch (ManagementException exception) {
                         if (Debug)
-                            Console.WriteLine(@"Unknown error during device removal :" + exception.Message + @" \r\n " +
+                            Console.WriteLine(@"Unknown error during device removal :" + exception.Message + " \r\n " +
                                               exception.StackTrace);
 
                         if (DeviceRemovedEventHandler != null && DeviceId != null && !string.IsNullOrEmpty(DeviceId))

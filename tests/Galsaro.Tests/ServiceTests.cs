@@ -166,6 +166,13 @@ namespace QuasaTec.Tests
             List<ManagementObject> devices = GalsaroBackgroundService.GetManagementObjectAll(DeviceInfo.GalsaroUsbDeviceInfos);
 
             Assert.Equal("COM7", GalsaroBackgroundService.GetPortName(Assert.Single(devices)));
+
+            // A composite device's parent entry has the ids but no port: the scan passes it by.
+            UseWmiInstances("[Win32_PnPEntity]", @"DeviceID=USB\VID_10C4&PID_EA60\0001", "Caption=USB Composite Device");
+            devices = GalsaroBackgroundService.GetManagementObjectAll(DeviceInfo.GalsaroUsbDeviceInfos);
+            ManagementObject device = null;
+            GalsaroBackgroundService.DoScan(ref devices, ref device, 115200, _service);
+            Assert.Null(device);
             Assert.True(_service.OnMatch("12.5;-3.0;0;1;0;0;0", null));
             Assert.False(_service.OnMatch("12.5;-3.0;0;1", null));
         }
@@ -220,9 +227,27 @@ namespace QuasaTec.Tests
             }
             finally
             {
-                service.Close();
+                service.Dispose();
             }
+            // Disposing closes the service: the worker stops and the watcher is detached.
             Assert.True(WaitFor(() => !service.IsBusy));
+            Assert.Null(service.GalsaroManagementEventWatcher.DeviceArrivedEventHandler);
+        }
+
+        [Fact]
+        public void WorkerModeRunsAgainUntilClosed()
+        {
+            Environment.SetEnvironmentVariable("WMI_INSTANCES_FILE", null);
+            var service = new GalsaroBackgroundService { ContinuityMode = GalsaroBackgroundService.CONTINUITY_MODE_WORKER };
+            int runs = 0;
+            service.RunWorkerCompleted += (sender, e) => runs++;
+            service.Run();
+            Assert.True(WaitFor(() => runs > 1));
+
+            service.Close();
+            Assert.True(WaitFor(() => !service.IsBusy));
+            int seen = runs;
+            Assert.False(WaitFor(() => runs > seen, 1000));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace QuasaTec.Service.Usb {
@@ -17,9 +18,9 @@ namespace QuasaTec.Service.Usb {
 
         public GalsaroUsbDeviceInfo(string vid, string pid) {
             // A null or blank argument becomes "", which int.Parse rejects with FormatException;
-            // the text is read as decimal, not hex.
-            Vid = int.Parse(vid?.Trim() ?? "");
-            Pid = int.Parse(pid?.Trim() ?? "");
+            // the text is read as hex, the form USB ids are written in, so "10C4" gives 0x10C4.
+            Vid = int.Parse(vid?.Trim() ?? "", NumberStyles.HexNumber);
+            Pid = int.Parse(pid?.Trim() ?? "", NumberStyles.HexNumber);
         }
 
         public GalsaroUsbDeviceInfo(int vid, int pid) {
