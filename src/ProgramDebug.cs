@@ -137,6 +137,8 @@ namespace QuasaTec
             // Reads the geometry placed at the origin. A line with "1920x1080+0+0" gives 1920 and
             // 1080, and other monitors are ignored.
             Match match = Regex.Match(output, @"(\d+)x(\d+)\+0\+0");
+            // No monitor at the origin gives an empty rectangle.
+            if (!match.Success) return Rectangle.Empty;
             string screenWidth = match.Groups[1].Value;
             string screenHeight = match.Groups[2].Value;
             Rectangle rectangle = new Rectangle { Width = int.Parse(screenWidth), Height = int.Parse(screenHeight) };
@@ -147,7 +149,7 @@ namespace QuasaTec
         public static void ScanUsb() {
             try
             {
-                var win32USB = new ManagementClass("Win32_USBDevice");
+                var win32USB = new ManagementClass("Win32_USBHub");
                 foreach (var o in win32USB.GetInstances())
                 {
                     var usb = (ManagementObject)o;

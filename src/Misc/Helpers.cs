@@ -75,11 +75,10 @@ namespace QuasaTec.Misc
         {
             try
             {
-                // OpenOrCreate makes an empty file when the path is missing, so a missing file
-                // returns true and is left on disk. Only IOException is caught; access or path
-                // errors still throw. Sharing ReadWrite means only a handle that denies sharing
-                // makes this fail.
-                using var fs = new FileStream(filePath, FileMode.OpenOrCreate,
+                // A missing file throws FileNotFoundException, an IOException, so it returns false
+                // and nothing is created. Only IOException is caught; access or path errors still
+                // throw. Sharing ReadWrite means only a handle that denies sharing makes this fail.
+                using var fs = new FileStream(filePath, FileMode.Open,
                     FileAccess.ReadWrite, FileShare.ReadWrite);
                 return true;
             }

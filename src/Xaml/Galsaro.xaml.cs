@@ -413,8 +413,11 @@ namespace QuasaTec.Xaml
 
         static void ApplyControlMouseRightButtonUpBehaviourTemplate<T>(CommonNumericUpDown<T> control, T? defaultValue = null, GalsaroRoutedPropertyChangedEventArgs<T?> delegation = null) where T : struct, IFormattable, IComparable<T>
         {
-            control.Loaded += new RoutedEventHandler(delegate (object senderParent, RoutedEventArgs argsParent)
+            RoutedEventHandler onLoaded = null;
+            control.Loaded += onLoaded = new RoutedEventHandler(delegate (object senderParent, RoutedEventArgs argsParent)
             {
+                // Runs once, so a control loaded again (a tab switch) still resets and notifies once.
+                control.Loaded -= onLoaded;
                 control.MouseRightButtonUp += new MouseButtonEventHandler(delegate (object sender, MouseButtonEventArgs args)
                 {
                     var oldValue = control.Value;
@@ -428,8 +431,11 @@ namespace QuasaTec.Xaml
 
         static void ApplyControlMouseRightButtonUpBehaviourTemplate(RangeBase control, double defaultValue, GalsaroRoutedPropertyChangedEventArgs<double> delegation)
         {
-            control.Loaded += new RoutedEventHandler(delegate (object senderParent, RoutedEventArgs argsParent)
+            RoutedEventHandler onLoaded = null;
+            control.Loaded += onLoaded = new RoutedEventHandler(delegate (object senderParent, RoutedEventArgs argsParent)
             {
+                // Runs once, so a control loaded again (a tab switch) still resets and notifies once.
+                control.Loaded -= onLoaded;
                 control.MouseRightButtonUp += new MouseButtonEventHandler(delegate (object sender, MouseButtonEventArgs args)
                 {
                     var oldValue = control.Value;

@@ -36,6 +36,13 @@ namespace QuasaTec.Tests
             Assert.Equal(("gnome-terminal", "-e 'onboard'"),
                 (VirtualKeyboardNativeX.ProcessVirtualKeyboard.StartInfo.FileName, VirtualKeyboardNativeX.ProcessVirtualKeyboard.StartInfo.Arguments));
             Assert.True(WaitFor(() => VirtualKeyboardNativeX.IsVirtualKeyboardActive(), 30000));
+
+            // Shown, then unmapped as a minimized window is, then closed.
+            Assert.True(WaitFor(() => !VirtualKeyboardNativeX.IsKeyboardMinimized(), 30000));
+            Process.Start("xdotool", "search --class onboard windowunmap %@").WaitForExit();
+            Assert.True(VirtualKeyboardNativeX.IsKeyboardMinimized());
+            VirtualKeyboardNativeX.CloseVirtualKeyboard();
+            Assert.True(WaitFor(() => !VirtualKeyboardNativeX.IsVirtualKeyboardActive()));
         }
     }
 }

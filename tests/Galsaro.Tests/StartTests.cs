@@ -86,7 +86,7 @@ namespace QuasaTec.Tests
             File.WriteAllText(Path.Combine(device, "idProduct"), "ea60\n");
             File.WriteAllText(Path.Combine(device, "product"), "USB to UART\n");
             Environment.SetEnvironmentVariable("USB_SYSFS_DIR", Path.Combine(_directory, "usb"));
-            UseWmiInstances("[Win32_USBDevice]", @"DeviceID=USB\VID_10C4&PID_EA60\0001");
+            UseWmiInstances("[Win32_USBHub]", @"DeviceID=USB\VID_10C4&PID_EA60\0001");
             var output = new StringBuilder();
             using (Process program = StartProgram("--debug", output))
             {

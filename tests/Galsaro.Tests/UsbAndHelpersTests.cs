@@ -4,6 +4,7 @@ using System.IO;
 using System.Management;
 using System.Runtime.InteropServices;
 using QuasaTec.Misc;
+using QuasaTec.Service;
 using QuasaTec.Service.Usb;
 using Xunit;
 using static QuasaTec.Tests.TestSupport;
@@ -18,7 +19,8 @@ namespace QuasaTec.Tests
             Assert.Equal(new GalsaroUsbDeviceInfo(0x10c4, 0xea60), new GalsaroUsbDeviceInfo());
             Assert.NotEqual(new GalsaroUsbDeviceInfo(1, 2), new GalsaroUsbDeviceInfo(2, 1));
             Assert.Equal(16370, new GalsaroUsbDeviceInfo("1", " 2 ").GetHashCode());
-            Assert.Throws<FormatException>(() => new GalsaroUsbDeviceInfo("10C4", "EA60"));
+            Assert.Equal(new GalsaroUsbDeviceInfo(), new GalsaroUsbDeviceInfo("10C4", "EA60"));
+            Assert.Contains(new GalsaroUsbDeviceInfo(0x1234, 0xABCD), new GalsaroManagementEventWatcher("1234", "ABCD").GalsaroUsbDeviceInfos);
         }
 
         [Fact]
@@ -72,9 +74,10 @@ namespace QuasaTec.Tests
         public void FileChecksAndParsing()
         {
             string file = Path.Combine(NewDirectory(), "new.txt");
+            Assert.False(Helpers.IsFileAvailable(file));
             Assert.False(Helpers.IsFileExists(file));
+            File.WriteAllText(file, "");
             Assert.True(Helpers.IsFileAvailable(file));
-            Assert.True(Helpers.IsFileExists(file));
 
             Assert.Equal(7, ((object)null).ParseToDouble(7));
             Assert.Equal(4, 4L.ParseToDouble());

@@ -118,11 +118,15 @@ namespace QuasaTec.Keyboard.Native
                     virtualKeyboardProcessName = LinuxKeyboardProcessNameOnBoard;
                 }
 
-                // Find any instance of specified keyboard process to verify if it's minimized.
-                var myprocesses = Process.GetProcessesByName(virtualKeyboardProcessName);
-                // True only when a matching process exists and its first instance has no main
-                // window. No process at all gives false.
-                return myprocesses.Length != 0 && myprocesses[0].MainWindowHandle == IntPtr.Zero;
+                // Mono gives every process a zero MainWindowHandle and names a script keyboard
+                // after its interpreter (onboard runs as "python3.11"), so X is asked instead: a
+                // minimized window is unmapped, and xdotool --onlyvisible lists mapped ones only.
+                using var xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --class " + virtualKeyboardProcessName) { RedirectStandardOutput = true, UseShellExecute = false });
+                var windows = xdotool?.StandardOutput.ReadToEnd();
+                xdotool?.WaitForExit();
+                // True only when the keyboard runs and shows no window. No process at all gives
+                // false.
+                return IsVirtualKeyboardActive(virtualKeyboardProcessName) && string.IsNullOrWhiteSpace(windows);
             }
             if (Helpers.IsMacOs())
             {
@@ -140,7 +144,7 @@ namespace QuasaTec.Keyboard.Native
                 // AppleScript string that is itself inside a single-quoted argument.
                 virtualKeyboardProcessName = virtualKeyboardProcessName.Replace("'", string.Empty).Replace("\"", string.Empty).Replace("\\", string.Empty);
 
-                var myprocess = new Process { StartInfo = { FileName = "osascript", Arguments = $"-e 'tell application \"System Events\" to tell process \"{virtualKeyboardProcessName}\"' -e 'get value of attribute \"AXMinimized\" of window 1' -e 'end tell'", RedirectStandardOutput = true, UseShellExecute = false } };
+                using var myprocess = new Process { StartInfo = { FileName = "osascript", Arguments = $"-e 'tell application \"System Events\" to tell process \"{virtualKeyboardProcessName}\"' -e 'get value of attribute \"AXMinimized\" of window 1' -e 'end tell'", RedirectStandardOutput = true, UseShellExecute = false } };
                 myprocess.Start();
                 // Output is read to the end before waiting, so a full output pipe cannot block the
                 // child while this thread waits for it to exit.
@@ -158,10 +162,19 @@ namespace QuasaTec.Keyboard.Native
         /// <summary>
         /// Close the Virtual Keyboard process
         /// </summary>
-        public static void CloseVirtualKeyboard()
+        public static void CloseVirtualKeyboard(string virtualKeyboardProcessName = null)
         {
-            // Close only releases this Process object's resources. It does not end the keyboard
-            // program, and the property stays non-null for the next open.
+            // The launcher kept in ProcessVirtualKeyboard (gnome-terminal, open) returns at once, so
+            // the keyboard program is ended by name, the way IsVirtualKeyboardActive finds it.
+            if (string.IsNullOrEmpty(virtualKeyboardProcessName))
+                virtualKeyboardProcessName = Helpers.IsMacOs() ? MacOsKeyboardProcessNameKeyboardViewer : LinuxKeyboardProcessNameOnBoard;
+            if (Helpers.IsUnix())
+            {
+                using var pkill = Process.Start(new ProcessStartInfo("pkill", "-f " + virtualKeyboardProcessName) { UseShellExecute = false });
+                pkill?.WaitForExit();
+            }
+            // Close only releases this Process object's resources, and the property stays
+            // non-null for the next open.
             ProcessVirtualKeyboard?.Close();
         }
 
@@ -220,7 +233,7 @@ namespace QuasaTec.Keyboard.Native
                 // names are cut to 15 characters and "matchbox-keyboard" would never match them. It
                 // prints one PID per match, so a partial name also counts as active.
                 var processes = new ProcessStartInfo("pgrep", "-f " + virtualKeyboardProcessName) { RedirectStandardOutput = true, UseShellExecute = false };
-                var process = Process.Start(processes);
+                using var process = Process.Start(processes);
                 results = process?.StandardOutput.ReadToEnd();
                 process?.WaitForExit();
             }
