@@ -46,6 +46,11 @@ namespace QuasaTec.Service
         /// Held by each scan, so a device arrival and the worker never scan at the same time.
         /// </summary>
         private readonly object _scanLock = new object();
+        /// <summary>
+        /// Set by Close and cleared by Run, so worker mode does not start again after Close even
+        /// when the cancellation came after the run's last look at CancellationPending.
+        /// </summary>
+        private volatile bool _closed;
 
         /// <summary>
         /// Selects the OnDoWork loop; WHILE_ADVANCED by default.
@@ -388,7 +393,7 @@ namespace QuasaTec.Service
         {
             base.OnRunWorkerCompleted(e);
             if (ContinuityMode == CONTINUITY_MODE_WORKER)
-                if (!e.Cancelled)
+                if (!e.Cancelled && !_closed)
                     RunWorkerAsync();
         }
 
@@ -525,6 +530,7 @@ namespace QuasaTec.Service
                 Device?.Dispose();
                 DisposeManagementObjects(_devices);
             }
+            _closed = true;
             CancelAsync();
         }
 
@@ -1592,6 +1598,7 @@ namespace QuasaTec.Service
         public void Run()
         {
             // BackgroundWorker throws InvalidOperationException if the worker is already running.
+            _closed = false;
             RunWorkerAsync();
         }
     }
