@@ -50,23 +50,23 @@ namespace QuasaTec
                 // SystemX86 is SysWOW64 on a 64-bit OS and System32 on a 32-bit OS. The literal
                 // paths below test how Helpers.IsFileExists treats bare names, doubled separators
                 // and both folders.
-                string path2 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), "osk.exe");
-                if (Helpers.IsFileExists(path2)) {
-                    Console.WriteLine("osk.exe found: " + path2);
+                string oskPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), "osk.exe");
+                if (Helpers.IsFileExists(oskPath)) {
+                    Console.WriteLine("osk.exe found: " + oskPath);
                 }
                 else {
                     Console.WriteLine("osk.exe not found");
                 }
                 Console.WriteLine("osk " + (Helpers.IsFileExists("osk") ? "is exists" : "is not exists"));
                 Console.WriteLine("C:\\Windows\\System32\\osk.exe " + (Helpers.IsFileExists("C:\\Windows\\System32\\osk.exe") ? "is exists" : "is not exists"));
-                string path3 = "osk.exe";
-                Console.WriteLine(path3 + " " + (Helpers.IsFileExists(path3) ? "is exists" : "is not exists"));
-                path3 = "C:\\\\Windows\\System32\\osk.exe";
-                Console.WriteLine(path3 + " " + (Helpers.IsFileExists(path3) ? "is exists" : "is not exists"));
-                path3 = "C:\\Windows\\System32\\osk.exe";
-                Console.WriteLine(path3 + " " + (Helpers.IsFileExists(path3) ? "is exists" : "is not exists"));
-                path3 = "C:\\Windows\\SysWOW64\\osk.exe";
-                Console.WriteLine(path3 + " " + (Helpers.IsFileExists(path3) ? "is exists" : "is not exists"));
+                string probePath = "osk.exe";
+                Console.WriteLine(probePath + " " + (Helpers.IsFileExists(probePath) ? "is exists" : "is not exists"));
+                probePath = "C:\\\\Windows\\System32\\osk.exe";
+                Console.WriteLine(probePath + " " + (Helpers.IsFileExists(probePath) ? "is exists" : "is not exists"));
+                probePath = "C:\\Windows\\System32\\osk.exe";
+                Console.WriteLine(probePath + " " + (Helpers.IsFileExists(probePath) ? "is exists" : "is not exists"));
+                probePath = "C:\\Windows\\SysWOW64\\osk.exe";
+                Console.WriteLine(probePath + " " + (Helpers.IsFileExists(probePath) ? "is exists" : "is not exists"));
             }
             if (Debug)
             {
@@ -84,8 +84,8 @@ namespace QuasaTec
             ScanScreens();
             if (Helpers.IsUnix()) ScanScreenUnix();
 
-            var usbDeviceIfosx = Helpers.IsUnix() ? GetUsbDevicesUnix() : GetUsbDevices();
-            foreach (var item in usbDeviceIfosx) {
+            var usbDevices = Helpers.IsUnix() ? GetUsbDevicesUnix() : GetUsbDevices();
+            foreach (var item in usbDevices) {
                 Console.WriteLine($"Device Name: {item.Name}, Product ID: {item.ProductId}, Vendor ID: {item.VendorId}");
                 Console.WriteLine($"\tDevice ID: {item.DeviceId}, PNP Device ID: {item.PnpDeviceId}, Description: {item.Description}");
             }
@@ -175,18 +175,18 @@ namespace QuasaTec
             // Hubs are added first, then PnP entities whose ConfigManagerErrorCode is 0, meaning
             // they report no problem. Nothing removes duplicates, so one device can appear in both
             // lists.
-            var searcher1 = new ManagementObjectSearcher("Select * From Win32_USBHub");
-            var searcher2 = new ManagementObjectSearcher("Select * From Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
+            var hubSearcher = new ManagementObjectSearcher("Select * From Win32_USBHub");
+            var entitySearcher = new ManagementObjectSearcher("Select * From Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
-            AppendToColllectuionUsbInfos(ref usbDevices, ref searcher1);
-            AppendToColllectuionUsbInfos(ref usbDevices, ref searcher2);
+            AppendToCollectionUsbInfos(ref usbDevices, ref hubSearcher);
+            AppendToCollectionUsbInfos(ref usbDevices, ref entitySearcher);
             return usbDevices;
         }
 
-        public static void AppendToColllectuionUsbInfos(ref List<UsbDeviceInfo> collection, ref ManagementObjectSearcher objectSearcher) {
-            var collection2 = objectSearcher.Get();
-            if (collection2.Count > 0) {
-                foreach (var device in collection2) {
+        public static void AppendToCollectionUsbInfos(ref List<UsbDeviceInfo> collection, ref ManagementObjectSearcher objectSearcher) {
+            var results = objectSearcher.Get();
+            if (results.Count > 0) {
+                foreach (var device in results) {
                     var info = new UsbDeviceInfo(device);
                     // Entries with a null or empty Caption are dropped.
                     if (!string.IsNullOrEmpty(info.Caption))
@@ -195,13 +195,13 @@ namespace QuasaTec
             }
             // Disposes the searcher it is given, so a caller must not reuse it after this call.
             objectSearcher.Dispose();
-            collection2.Dispose();
+            results.Dispose();
         }
 
         private static List<UsbDeviceInfo> GetUsbDevicesUnix() {
             var deviceList = new List<UsbDeviceInfo>();
-            var finder = new LibUsbDotNet.LibUsb.UsbContext();
-            var usbDevices = finder.List();
+            var context = new UsbContext();
+            var usbDevices = context.List();
             foreach (var device in usbDevices) {
                 // Product is passed as both name and device id. The IDs become decimal strings
                 // (0x1234 gives "4660"), while the Windows path gives hex digits parsed from
@@ -209,14 +209,14 @@ namespace QuasaTec
                 deviceList.Add(new UsbDeviceInfo(
                     device.Info.Product,
                     device.Info.Product,
-                    Convert.ToString((Int32)device.VendorId),
-                    Convert.ToString((Int32)device.ProductId)
+                    Convert.ToString(device.VendorId),
+                    Convert.ToString(device.ProductId)
                 ));
                 Console.WriteLine("Vendor ID: {0}", device.VendorId);
                 Console.WriteLine("Product ID: {0}", device.ProductId);
                 Console.WriteLine();
             }
-            finder.Dispose();
+            context.Dispose();
             return deviceList;
         }
     }
@@ -256,7 +256,6 @@ namespace QuasaTec
             DeviceId = (string)managementBaseObject.TryGetPropertyValue("DeviceID");
             VendorId = (string)managementBaseObject.TryGetPropertyValue("VendorID");
             ProductId = (string)managementBaseObject.TryGetPropertyValue("ProductID");
-            DeviceId = (string)managementBaseObject.TryGetPropertyValue("DeviceID");
             PnpDeviceId = (string)managementBaseObject.TryGetPropertyValue("PNPDeviceID");
             Description = (string)managementBaseObject.TryGetPropertyValue("Description");
             // VendorId and ProductId are parsed from DeviceId only when WMI gave neither of them
