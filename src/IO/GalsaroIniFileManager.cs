@@ -139,7 +139,7 @@ namespace QuasaTec.IO
             Sync();
 
             // directory of the ini file
-            if (DirectoryPath == null || string.IsNullOrEmpty(DirectoryPath))
+            if (string.IsNullOrEmpty(DirectoryPath))
             {
                 // With an empty DirectoryPath, GetFilePath returns FilePath alone, so the
                 // directory comes from FilePath itself; a plain file name lies in the current one.

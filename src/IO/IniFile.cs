@@ -49,8 +49,8 @@ namespace QuasaTec.IO
         /// </summary>
         public static string GetIniValue(string filePath, string section, string key, string defaultValue)
         {
-            var section2Search = defaultValue;   // if the key is not found we give back the default value
-            if (!IsFileExists(filePath)) return section2Search;
+            var value = defaultValue;   // if the key is not found we give back the default value
+            if (!IsFileExists(filePath)) return value;
             var lines = new List<string>();
             using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
             using (var sr = new StreamReader(fs))
@@ -71,18 +71,18 @@ namespace QuasaTec.IO
                     if (tabKeyValue.Length == 2) // Normal case: we have a sign "="
                     {
                         if (tabKeyValue[0].Trim() != key) continue; // we don't have really found, this comparison is for example from websocket and websocketserver
-                        section2Search = tabKeyValue[1].Trim(); // trim eliminates the spaces before and after the value
+                        value = tabKeyValue[1].Trim(); // trim eliminates the spaces before and after the value
                         break; // We take the first occurrence in the section
                     }
                 }
             }
-            return section2Search;
+            return value;
         }
 
         public static string GetIniValue(string filePath, string key, string defaultValue)
         {
-            var section2Search = defaultValue;   // if the key is not found we give back the default value
-            if (!IsFileExists(filePath)) return section2Search;
+            var value = defaultValue;   // if the key is not found we give back the default value
+            if (!IsFileExists(filePath)) return value;
             var lines = new List<string>();
             using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
             using (var sr = new StreamReader(fs))
@@ -100,10 +100,10 @@ namespace QuasaTec.IO
                 var tabKeyValue = line.Split(new[] { '=' }, 2); // split at the first "=" only, so a value may hold "="
                 if (tabKeyValue.Length != 2) continue;  // we don't have a "="
                 if (tabKeyValue[0].Trim() != key) continue; // we don't have really found, this comparison is for example from websocket and websocketserver
-                section2Search = tabKeyValue[1].Trim(); // trim eliminates the spaces before and after the value
+                value = tabKeyValue[1].Trim(); // trim eliminates the spaces before and after the value
                 break; // We take the first occurrence
             }
-            return section2Search;
+            return value;
         }
 
         /// <summary>
@@ -111,8 +111,8 @@ namespace QuasaTec.IO
         /// </summary>
         public static string GetSectionName(string filePath, string key, string defaultValue = null)
         {
-            string section2Search = defaultValue;
-            if (!IsFileExists(filePath)) return section2Search;
+            string sectionName = defaultValue;
+            if (!IsFileExists(filePath)) return sectionName;
             List<string> lines = new List<string>();
             using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) // filestream to take in account multiple threads and avoid lost of information
             using (var sr = new StreamReader(fs))
@@ -126,13 +126,13 @@ namespace QuasaTec.IO
                 {
                     // Drops only the first and last characters of the trimmed header, e.g. "[ Main
                     // ]" gives " Main " with the inner spaces kept.
-                    section2Search = line.Trim().Remove(line.Trim().Length - 1).Remove(0, 1);
+                    sectionName = line.Trim().Remove(line.Trim().Length - 1).Remove(0, 1);
                 }
                 else if (line.Split('=')[0].Trim() == key)
                 {
                     // The first line whose key is exactly this one ends the search. A key before
                     // any header returns defaultValue.
-                    return section2Search;
+                    return sectionName;
                 }
             }
             // A key never found returns defaultValue, not the last header in the file.

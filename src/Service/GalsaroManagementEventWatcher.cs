@@ -130,7 +130,7 @@ namespace QuasaTec.Service {
         /// <param name="e"></param>
         public void OnDeviceEventArrived(object sender, EventArrivedEventArgs e) {
             var newEvent = e.NewEvent;
-            var intended_deviceId = string.Empty;
+            var intendedDeviceId = string.Empty;
             // EventType is read outside both try blocks and compared as text: "2" is handled as
             // arrival, "3" as removal, and any other value is ignored.
             var type = newEvent.Properties["EventType"].Value.ToString();
@@ -139,17 +139,17 @@ namespace QuasaTec.Service {
                     /* New device arrival for the intended devices */
                     try {
                         if (newEvent.Properties["DeviceId"].Value != null)
-                            intended_deviceId = newEvent.Properties["DeviceId"].Value.ToString();
+                            intendedDeviceId = newEvent.Properties["DeviceId"].Value.ToString();
 
                         // filtering VID PID false must match one 
-                        if (!intended_deviceId.Contains(GalsaroUsbDeviceInfos, (prev, next) => prev | next)) return;
+                        if (!intendedDeviceId.Contains(GalsaroUsbDeviceInfos, (prev, next) => prev | next)) return;
                         // Set only on arrival; the removal path falls back to this value when
                         // reading the event fails.
-                        DeviceId = intended_deviceId;
+                        DeviceId = intendedDeviceId;
                         if (Debug)
                             Console.WriteLine(Resources.GalsaroManagementEventWatcher_OnDeviceEventArrived_Device_Connected);
 
-                        DeviceArrivedEventHandler?.Invoke(intended_deviceId, newEvent);
+                        DeviceArrivedEventHandler?.Invoke(intendedDeviceId, newEvent);
                     }
                     catch (ManagementException exception) {
                         if (Debug)
@@ -165,21 +165,21 @@ namespace QuasaTec.Service {
                     /* Device removal for the intended devices */
                     try {
                         if (newEvent.Properties["DeviceId"].Value != null)
-                            intended_deviceId = newEvent.Properties["DeviceId"].Value.ToString();
+                            intendedDeviceId = newEvent.Properties["DeviceId"].Value.ToString();
 
-                        if (!intended_deviceId.Contains(GalsaroUsbDeviceInfos, (prev, next) => prev | next)) return;
+                        if (!intendedDeviceId.Contains(GalsaroUsbDeviceInfos, (prev, next) => prev | next)) return;
                         if (Debug)
                             Console.WriteLine(
                                 Resources.GalsaroManagementEventWatcher_OnDeviceEventArrived_Device_Disconnected);
 
-                        DeviceRemovedEventHandler?.Invoke(intended_deviceId, newEvent);
+                        DeviceRemovedEventHandler?.Invoke(intendedDeviceId, newEvent);
                     }
                     catch (ManagementException exception) {
                         if (Debug)
                             Console.WriteLine(@"Unknown error during device removal :" + exception.Message + " \r\n " +
                                               exception.StackTrace);
 
-                        if (DeviceRemovedEventHandler != null && DeviceId != null && !string.IsNullOrEmpty(DeviceId))
+                        if (DeviceRemovedEventHandler != null && !string.IsNullOrEmpty(DeviceId))
                             DeviceRemovedEventHandler.Invoke(DeviceId, newEvent);
                     }
 
