@@ -53,7 +53,7 @@ namespace QuasaTec.Misc
         public static bool IsLinuxDistro(bool useRuntimeInfo = true)
         {
             // The fallback treats any PlatformID.Unix as Linux.
-            return useRuntimeInfo ? RuntimeInformation.IsOSPlatform(OSPlatform.Linux) : Environment.OSVersion.Platform == PlatformID.Unix && !(Environment.OSVersion.Platform == PlatformID.MacOSX);
+            return useRuntimeInfo ? RuntimeInformation.IsOSPlatform(OSPlatform.Linux) : Environment.OSVersion.Platform == PlatformID.Unix;
         }
 
         /// <summary>

@@ -132,7 +132,7 @@ namespace QuasaTec.Keyboard.Native
             {
                 // To determine whether KeyboardViewer is minimized, you use its value of AXMinimized attribute.
                 // Indeed there is two attributes for knowing the visibility of KeyboardViewer: AXMinimized and AXHidden.
-                // But you cannot set AXHidden attribute to true, else the kayboardViewer will be not more accessible and you will need to kill the process to restart it.
+                // But you cannot set AXHidden attribute to true, else the KeyboardViewer will be not more accessible and you will need to kill the process to restart it.
                 // In fact, you can only modify its value of AXMinimized attribute.
                 // AXHidden attribute is used when you close the window ("red button") and AXMinimized when you set the window in the dock ("yellow button").
                 // However, you cannot set the window in the dock with a command. But you can script it.
@@ -144,12 +144,12 @@ namespace QuasaTec.Keyboard.Native
                 // AppleScript string that is itself inside a single-quoted argument.
                 virtualKeyboardProcessName = virtualKeyboardProcessName.Replace("'", string.Empty).Replace("\"", string.Empty).Replace("\\", string.Empty);
 
-                using var myprocess = new Process { StartInfo = { FileName = "osascript", Arguments = $"-e 'tell application \"System Events\" to tell process \"{virtualKeyboardProcessName}\"' -e 'get value of attribute \"AXMinimized\" of window 1' -e 'end tell'", RedirectStandardOutput = true, UseShellExecute = false } };
-                myprocess.Start();
+                using var osascript = new Process { StartInfo = { FileName = "osascript", Arguments = $"-e 'tell application \"System Events\" to tell process \"{virtualKeyboardProcessName}\"' -e 'get value of attribute \"AXMinimized\" of window 1' -e 'end tell'", RedirectStandardOutput = true, UseShellExecute = false } };
+                osascript.Start();
                 // Output is read to the end before waiting, so a full output pipe cannot block the
                 // child while this thread waits for it to exit.
-                var result = myprocess.StandardOutput.ReadToEnd();
-                myprocess.WaitForExit();
+                var result = osascript.StandardOutput.ReadToEnd();
+                osascript.WaitForExit();
                 // osascript prints the boolean followed by a newline, hence the Trim. Any error or
                 // other text counts as not minimized.
                 return result.Trim() == "true";
@@ -215,12 +215,12 @@ namespace QuasaTec.Keyboard.Native
         {
             // Only a null or empty name is replaced. Any other name, known or not, is passed to
             // pgrep unchanged.
-            if (Helpers.IsLinuxDistro() && string.IsNullOrEmpty(virtualKeyboardProcessName) && virtualKeyboardProcessName != LinuxKeyboardProcessNameFlorence && virtualKeyboardProcessName != LinuxKeyboardProcessNameMatchbox)
+            if (Helpers.IsLinuxDistro() && string.IsNullOrEmpty(virtualKeyboardProcessName))
             {
                 virtualKeyboardProcessName = LinuxKeyboardProcessNameOnBoard;
             }
 
-            if (Helpers.IsMacOs() && string.IsNullOrEmpty(virtualKeyboardProcessName) && virtualKeyboardProcessName != MacOsKeyboardProcessNameVirtualKeyboard && virtualKeyboardProcessName != MacOsKeyboardProcessNameOsk)
+            if (Helpers.IsMacOs() && string.IsNullOrEmpty(virtualKeyboardProcessName))
             {
                 // macOS default keyboard is used
                 virtualKeyboardProcessName = MacOsKeyboardProcessNameKeyboardViewer;
@@ -232,8 +232,8 @@ namespace QuasaTec.Keyboard.Native
                 // pgrep -f treats the name as a pattern over whole command lines, since process
                 // names are cut to 15 characters and "matchbox-keyboard" would never match them. It
                 // prints one PID per match, so a partial name also counts as active.
-                var processes = new ProcessStartInfo("pgrep", "-f " + virtualKeyboardProcessName) { RedirectStandardOutput = true, UseShellExecute = false };
-                using var process = Process.Start(processes);
+                var startInfo = new ProcessStartInfo("pgrep", "-f " + virtualKeyboardProcessName) { RedirectStandardOutput = true, UseShellExecute = false };
+                using var process = Process.Start(startInfo);
                 results = process?.StandardOutput.ReadToEnd();
                 process?.WaitForExit();
             }
