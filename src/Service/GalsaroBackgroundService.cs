@@ -403,7 +403,7 @@ namespace QuasaTec.Service
             {
                 if (Debug && UserInputPointer.GetCursorPos(out UserInputPointer.POINT lpPoint))
                 {
-                    if (Debug) Console.WriteLine(string.Format(Resources.GalsaroBackgroundService_OnDoWork_Cursor_position_X05_Y15_, 0, 1), lpPoint.X, lpPoint.Y);
+                    Console.WriteLine(string.Format(Resources.GalsaroBackgroundService_OnDoWork_Cursor_position_X05_Y15_, 0, 1), lpPoint.X, lpPoint.Y);
                 }
             }
             // A null port means no device has been found yet. A closed port means it was lost,
@@ -575,7 +575,7 @@ namespace QuasaTec.Service
             // roll, pitch, then buttons A to E. Extra fields are ignored. For example
             // "12.5;-3.0;0;1;0;0;0" has seven fields and matches, while a line cut off after four
             // fields does not.
-            return (dataLine.Split(_delimiter)).Length >= 7;
+            return dataLine.Split(_delimiter).Length >= 7;
         }
 
         /// <summary>
@@ -618,8 +618,8 @@ namespace QuasaTec.Service
             ScreenWidth = screenResolution.width;
             ScreenHeight = screenResolution.height;
             screenResolution = UserInputPointer.GetResolution(4);
-            _halfWidth = (screenResolution.width / 2d);
-            _halfHeight = (screenResolution.height / 2d);
+            _halfWidth = screenResolution.width / 2d;
+            _halfHeight = screenResolution.height / 2d;
         }
 
         public async Task OnReadDataStringAsync(string dataStream)
@@ -1315,33 +1315,30 @@ namespace QuasaTec.Service
             {
                 if (btnC && _stateCalibrate)
                 {
-                    double pitchValue = pitch;
-                    double rollValue = roll;
-
                     // Only angles within -180..180 are stored. The flag is cleared even for an
                     // out-of-range reading, so holding the chord does not retry on every line.
-                    if (pitchValue >= -180 && pitchValue <= 180 && rollValue >= -180 && rollValue <= 180)
+                    if (pitch >= -180 && pitch <= 180 && roll >= -180 && roll <= 180)
                     {
                         // Pitch goes to CenterX and roll to CenterY; the mapping calls rely on
                         // this pairing.
-                        CenterX = pitchValue;
-                        CenterY = rollValue;
+                        CenterX = pitch;
+                        CenterY = roll;
                         // The cursor jumps to the screen centre so it matches the new neutral
                         // pose.
                         UserInputPointer.MoveCenter();
                         if (OnCenterCursorChangeEventAsyncHandler != null)
                         {
-                            OnCenterCursorChangeEventAsyncHandler.Invoke(pitchValue, rollValue);
+                            OnCenterCursorChangeEventAsyncHandler.Invoke(pitch, roll);
                         }
                         else
                         {
-                            OnCenterCursorChangeEventHandler?.Invoke(pitchValue, rollValue);
+                            OnCenterCursorChangeEventHandler?.Invoke(pitch, roll);
                         }
                     }
                     _stateCalibrate = false;
 
                     if (Debug)
-                        Console.WriteLine(Resources.GalsaroBackgroundService_OnReadDataString_Calibrate + " on: [" + pitchValue + "," + rollValue +
+                        Console.WriteLine(Resources.GalsaroBackgroundService_OnReadDataString_Calibrate + " on: [" + pitch + "," + roll +
                                           "]");
                 }
             }
@@ -1401,27 +1398,24 @@ namespace QuasaTec.Service
             {
                 if (btnC && _stateCalibrate)
                 {
-                    double pitchValue = pitch;
-                    double rollValue = roll;
-
-                    if (pitchValue >= -180 && pitchValue <= 180 && rollValue >= -180 && rollValue <= 180)
+                    if (pitch >= -180 && pitch <= 180 && roll >= -180 && roll <= 180)
                     {
-                        CenterX = pitchValue;
-                        CenterY = rollValue;
+                        CenterX = pitch;
+                        CenterY = roll;
                         await UserInputPointerAsync.MoveCenter();
                         if (OnCenterCursorChangeEventAsyncHandler != null)
                         {
-                            await OnCenterCursorChangeEventAsyncHandler.Invoke(pitchValue, rollValue);
+                            await OnCenterCursorChangeEventAsyncHandler.Invoke(pitch, roll);
                         }
                         else
                         {
-                            OnCenterCursorChangeEventHandler?.Invoke(pitchValue, rollValue);
+                            OnCenterCursorChangeEventHandler?.Invoke(pitch, roll);
                         }
                     }
                     _stateCalibrate = false;
 
                     if (Debug)
-                        Console.WriteLine(Resources.GalsaroBackgroundService_OnReadDataString_Calibrate + " on: [" + pitchValue + "," + rollValue +
+                        Console.WriteLine(Resources.GalsaroBackgroundService_OnReadDataString_Calibrate + " on: [" + pitch + "," + roll +
                                           "]");
                 }
             }
