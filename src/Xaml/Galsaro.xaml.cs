@@ -143,50 +143,50 @@ namespace QuasaTec.Xaml
         #region event
         private void sensitivity_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            if (!(sender is Slider)) return;
+            if (!(sender is Slider slider)) return;
             // Dispatch is by x:Name, so renaming a slider in the XAML silently stops its updates.
             // The same holds for the spinner and checkbox handlers.
-            switch ((sender as Slider).Name)
+            switch (slider.Name)
             {
                 case "SensitivityX":
-                    SensitivityXChangedEventHandler?.Invoke((sender as Slider).Value);
-                    LabelHorizontalSensitivityValue.Content = (sender as Slider).Value.ToString("0.0");
+                    SensitivityXChangedEventHandler?.Invoke(slider.Value);
+                    LabelHorizontalSensitivityValue.Content = slider.Value.ToString("0.0");
                     // Slider and spinner update each other. The loop stops because setting a Value
                     // equal to the current one raises no further change. Each user change reaches
                     // the host from both handlers, so host handlers should accept repeated values.
-                    SensitivityHorizontalNumericUpDown.Value = (sender as Slider).Value;
+                    SensitivityHorizontalNumericUpDown.Value = slider.Value;
                     break;
                 case "SensitivityY":
-                    SensitivityYChangedEventHandler?.Invoke((sender as Slider).Value);
-                    LabelVerticalSensitivityValue.Content = (sender as Slider).Value.ToString("0.0");
-                    SensitivityVerticalNumericUpDown.Value = (sender as Slider).Value;
+                    SensitivityYChangedEventHandler?.Invoke(slider.Value);
+                    LabelVerticalSensitivityValue.Content = slider.Value.ToString("0.0");
+                    SensitivityVerticalNumericUpDown.Value = slider.Value;
                     break;
             }
         }
 
         private void sensitivitySpinner_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            if (!(sender is DoubleUpDown)) return;
-            switch ((sender as DoubleUpDown).Name)
+            if (!(sender is DoubleUpDown spinner)) return;
+            switch (spinner.Name)
             {
                 case "SensitivityHorizontalNumericUpDown":
-                    SensitivityXChangedEventHandler?.Invoke((sender as DoubleUpDown).Value ?? FailSafeX);
-                    LabelHorizontalSensitivityValue.Content = (sender as DoubleUpDown).Value?.ToString("0.0");
+                    SensitivityXChangedEventHandler?.Invoke(spinner.Value ?? FailSafeX);
+                    LabelHorizontalSensitivityValue.Content = spinner.Value?.ToString("0.0");
                     // The spinner is declared before its slider in the XAML. A value change raised
                     // while InitializeComponent is still building the tree can therefore arrive
                     // before SensitivityX is assigned.
                     if (SensitivityX != null)
                     {
-                        SensitivityX.Value = (sender as DoubleUpDown).Value ?? FailSafeX;
+                        SensitivityX.Value = spinner.Value ?? FailSafeX;
                     }
 
                     break;
                 case "SensitivityVerticalNumericUpDown":
-                    SensitivityYChangedEventHandler?.Invoke((sender as DoubleUpDown).Value ?? FailSafeY);
-                    LabelVerticalSensitivityValue.Content = (sender as DoubleUpDown).Value?.ToString("0.0");
+                    SensitivityYChangedEventHandler?.Invoke(spinner.Value ?? FailSafeY);
+                    LabelVerticalSensitivityValue.Content = spinner.Value?.ToString("0.0");
                     if (SensitivityY != null)
                     {
-                        SensitivityY.Value = (sender as DoubleUpDown).Value ?? FailSafeY;
+                        SensitivityY.Value = spinner.Value ?? FailSafeY;
                     }
 
                     break;
@@ -195,15 +195,15 @@ namespace QuasaTec.Xaml
 
         private void invertDirection_StateChanged(object sender, RoutedEventArgs e)
         {
-            if (!(sender is CheckBox)) return;
-            switch ((sender as CheckBox).Name)
+            if (!(sender is CheckBox checkBox)) return;
+            switch (checkBox.Name)
             {
                 case "InvertX":
                     // A null IsChecked counts as not inverted.
-                    DirectionXChangedEventHandler?.Invoke((sender as CheckBox).IsChecked ?? false);
+                    DirectionXChangedEventHandler?.Invoke(checkBox.IsChecked ?? false);
                     break;
                 case "InvertY":
-                    DirectionYChangedEventHandler?.Invoke((sender as CheckBox).IsChecked ?? false);
+                    DirectionYChangedEventHandler?.Invoke(checkBox.IsChecked ?? false);
                     break;
             }
         }
@@ -212,41 +212,40 @@ namespace QuasaTec.Xaml
         {
             // Debug is static, so it turns logging on for every instance.
             if (Debug) Console.WriteLine((sender as ToggleSwitch) != null ? "GalsaroUserControl toggle enable button setted" + ((sender as ToggleSwitch).IsChecked.GetValueOrDefault() ? " and checked" : " ") : "GalsaroUserControl toggle enable button not found");
-            if (!(sender is ToggleSwitch)) return;
+            if (!(sender is ToggleSwitch toggleSwitch)) return;
             // An indeterminate switch counts as off.
-            SwitchOnOffChangedEventHandler?.Invoke((sender as ToggleSwitch).IsChecked.GetValueOrDefault());
+            SwitchOnOffChangedEventHandler?.Invoke(toggleSwitch.IsChecked.GetValueOrDefault());
         }
 
         private void auxiliaryMode_SelectionChange(object sender, SelectionChangedEventArgs e)
         {
-            if (!(sender is ComboBox)) return;
+            if (!(sender is ComboBox comboBox)) return;
             // The type test also rejects a null SelectedItem, so clearing the selection sends
             // nothing. Only the int key is passed on, e.g. 2 for "Reset Reference and Centered
             // Cursor".
-            if (!((sender as ComboBox).SelectedItem is KeyValuePair<int, string>)) return;
-            int selectedItemKey = ((KeyValuePair<int, string>)(sender as ComboBox).SelectedItem).Key;
-            AuxiliaryModeSelectionChangedEventHandler?.Invoke(selectedItemKey);
+            if (!(comboBox.SelectedItem is KeyValuePair<int, string> selectedItem)) return;
+            AuxiliaryModeSelectionChangedEventHandler?.Invoke(selectedItem.Key);
         }
 
         private void auxiliaryDuration_ValueChange(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            if (!(sender is IntegerUpDown)) return;
+            if (!(sender is IntegerUpDown spinner)) return;
             // The spinner range 0..255 matches byte, so the int-to-byte cast keeps the value. Only
             // when Value is null does it fall back to parsing e.NewValue.
-            AuxiliaryModeDurationValueChangedEventHandler?.Invoke((byte?)(sender as IntegerUpDown).Value ?? Helpers.ParseToByte(e.NewValue, 0));
+            AuxiliaryModeDurationValueChangedEventHandler?.Invoke((byte?)spinner.Value ?? Helpers.ParseToByte(e.NewValue, 0));
         }
 
         private void keyboardMode_SelectionChange(object sender, SelectionChangedEventArgs e)
         {
-            if (!(sender is ComboBox)) return;
+            if (!(sender is ComboBox comboBox)) return;
             // SelectedItem is a KeyValuePair<string, string>; the host receives its key, e.g. "osk",
             // the name the keyboard calls know.
-            KeyboardModeSelectionChangedEventHandler?.Invoke(((KeyValuePair<string, string>)(sender as ComboBox).SelectedItem).Key);
+            KeyboardModeSelectionChangedEventHandler?.Invoke(((KeyValuePair<string, string>)comboBox.SelectedItem).Key);
         }
 
         private void IncreaseButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is RepeatButton)
+            if (sender is RepeatButton repeatButton)
             {
                 IntegerUpDown integerUpDown;
                 DoubleUpDown doubleUpDown;
@@ -254,7 +253,7 @@ namespace QuasaTec.Xaml
                 // Template buttons bind DataContext to the templated parent, which is how this one
                 // handler finds the control it belongs to. The order of the type tests decides
                 // which kind is stepped.
-                if ((integerUpDown = (sender as RepeatButton).DataContext as IntegerUpDown) != null)
+                if ((integerUpDown = repeatButton.DataContext as IntegerUpDown) != null)
                 {
                     int numericValue = (integerUpDown.Value ?? 0) + (integerUpDown.Increment ?? 1);
                     // A step that would pass Maximum is dropped, not clamped. For example, 99.95 +
@@ -265,7 +264,7 @@ namespace QuasaTec.Xaml
                     }
 
                     if (Debug) Console.WriteLine($"Integer up down {integerUpDown.Name} increased value to {integerUpDown.Value}");
-                } else if ((doubleUpDown = (sender as RepeatButton).DataContext as DoubleUpDown) != null)
+                } else if ((doubleUpDown = repeatButton.DataContext as DoubleUpDown) != null)
                 {
                     double numericValue = (doubleUpDown.Value ?? 0.0) + (doubleUpDown.Increment ?? 0.1);
                     if (numericValue <= doubleUpDown.Maximum)
@@ -274,7 +273,7 @@ namespace QuasaTec.Xaml
                     }
 
                     if (Debug) Console.WriteLine($"Integer up down {doubleUpDown.Name} increased value to {doubleUpDown.Value}");
-                } else if ((slider = (sender as RepeatButton).DataContext as Slider) != null)
+                } else if ((slider = repeatButton.DataContext as Slider) != null)
                 {
                     // Slider buttons step by TickFrequency (1 here), while the sensitivity
                     // spinners step by Increment (0.1), so a slider at 60.3 goes to 61.3.
@@ -291,12 +290,12 @@ namespace QuasaTec.Xaml
 
         private void DecreaseButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is RepeatButton)
+            if (sender is RepeatButton repeatButton)
             {
                 IntegerUpDown integerUpDown;
                 DoubleUpDown doubleUpDown;
                 Slider slider;
-                if ((integerUpDown = (sender as RepeatButton).DataContext as IntegerUpDown) != null)
+                if ((integerUpDown = repeatButton.DataContext as IntegerUpDown) != null)
                 {
                     int numericValue = (integerUpDown.Value ?? 0) - (integerUpDown.Increment ?? 1);
                     if (numericValue >= integerUpDown.Minimum)
@@ -304,7 +303,7 @@ namespace QuasaTec.Xaml
                         integerUpDown.Value = numericValue;
                     }
                     if (Debug) Console.WriteLine($"Integer up down {integerUpDown.Name} decreased value to {integerUpDown.Value}");
-                } else if ((doubleUpDown = (sender as RepeatButton).DataContext as DoubleUpDown) != null)
+                } else if ((doubleUpDown = repeatButton.DataContext as DoubleUpDown) != null)
                 {
                     double numericValue = (doubleUpDown.Value ?? 0.0) - (doubleUpDown.Increment ?? 1.0);
                     if (numericValue >= doubleUpDown.Minimum)
@@ -313,7 +312,7 @@ namespace QuasaTec.Xaml
                     }
 
                     if (Debug) Console.WriteLine($"Integer up down {doubleUpDown.Name} decreased value to {doubleUpDown.Value}");
-                } else if ((slider = (sender as RepeatButton).DataContext as Slider) != null)
+                } else if ((slider = repeatButton.DataContext as Slider) != null)
                 {
                     double numericValue = slider.Value - slider.TickFrequency;
                     // A step below Minimum is dropped. With Minimum 1 and TickFrequency 1, a
