@@ -70,7 +70,7 @@ namespace QuasaTec
             }
             if (Debug)
             {
-                VirtualKeyboardNative.OpenVirtualKeyboard(1);
+                VirtualKeyboardNative.OpenVirtualKeyboard(VirtualKeyboardNative.KeyboardOsk);
                 VirtualKeyboardNative.OpenVirtualKeyboardByForce();
             }
             // Each ReadLine waits for Enter, so the operator can see each keyboard state before
