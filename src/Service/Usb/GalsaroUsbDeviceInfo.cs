@@ -132,7 +132,7 @@ namespace QuasaTec.Service.Usb {
         /// </summary>
         public static bool Contains(this string deviceId, IEnumerable<GalsaroUsbDeviceInfo> galsaroUsbDeviceInfos,
             Func<bool, bool, bool> compare = null) {
-            var checker = true;
+            var matches = true;
             if (galsaroUsbDeviceInfos == null ||
                 galsaroUsbDeviceInfos is GalsaroUsbDeviceInfo[] arr && (!arr.Any() || arr.First() == null) ||
                 galsaroUsbDeviceInfos is List<GalsaroUsbDeviceInfo> list && !list.Any() ||
@@ -149,15 +149,15 @@ namespace QuasaTec.Service.Usb {
             var first = true;
             foreach (var galsaroUsbDeviceInfo in galsaroUsbDeviceInfos) {
                 if (first)
-                    checker = deviceId.Contains(galsaroUsbDeviceInfo, true);
+                    matches = deviceId.Contains(galsaroUsbDeviceInfo, true);
                 else if (compare != null)
-                    checker = compare(checker, deviceId.Contains(galsaroUsbDeviceInfo, true));
+                    matches = compare(matches, deviceId.Contains(galsaroUsbDeviceInfo, true));
                 else
-                    checker = checker & deviceId.Contains(galsaroUsbDeviceInfo);
+                    matches = matches & deviceId.Contains(galsaroUsbDeviceInfo);
                 first = false;
             }
 
-            return checker;
+            return matches;
         }
     }
 }
