@@ -288,12 +288,19 @@ namespace QuasaTec.Service
         public void OnDeviceArrived(string deviceId, ManagementBaseObject obj)
         {
             // The ordering of the Windows events may cause the server to find the wrong device
+            ScanForDevice();
+        }
+
+        /// <summary>
+        /// Rescans only while no port is open, so another device arriving does not disturb a live
+        /// connection. Both the device arrival and the worker scan through here, one at a time.
+        /// </summary>
+        private void ScanForDevice()
+        {
             lock (_scanLock)
             {
                 if (_currentPort == null || !_currentPort.IsOpen)
                 {
-                    // Rescans only while no port is open, so another device arriving does not disturb
-                    // a live connection.
                     _devices = GetManagementObjectAll(GalsaroUsbDeviceInfos);
                     ManagementObject device = Device;
                     DoScan(ref _devices, ref device, BaudRate, this);
@@ -408,25 +415,7 @@ namespace QuasaTec.Service
             }
             // A null port means no device has been found yet. A closed port means it was lost,
             // closed after a mismatch or failed to open. Both cases trigger a fresh scan.
-            lock (_scanLock)
-            {
-                if (_currentPort == null || !_currentPort.IsOpen)
-                {
-                    _devices = GetManagementObjectAll(GalsaroUsbDeviceInfos);
-                    ManagementObject device = Device;
-                    DoScan(ref _devices, ref device, BaudRate, this);
-                    Device = device;
-
-                    if (Device != null)
-                        OnFound(device, BaudRate);
-
-                    if (UsingDisposable)
-                    {
-                        DisposeManagementObjects(_devices);
-                        device?.Dispose();
-                    }
-                }
-            }
+            ScanForDevice();
         }
 
         /// <summary>
