@@ -118,15 +118,16 @@ namespace QuasaTec.Keyboard.Native
                     virtualKeyboardProcessName = LinuxKeyboardProcessNameOnBoard;
                 }
 
+                // No process at all gives false, and X is not asked.
+                if (!IsVirtualKeyboardActive(virtualKeyboardProcessName)) return false;
                 // Mono gives every process a zero MainWindowHandle and names a script keyboard
                 // after its interpreter (onboard runs as "python3.11"), so X is asked instead: a
                 // minimized window is unmapped, and xdotool --onlyvisible lists mapped ones only.
                 using var xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --class " + virtualKeyboardProcessName) { RedirectStandardOutput = true, UseShellExecute = false });
                 var windows = xdotool?.StandardOutput.ReadToEnd();
                 xdotool?.WaitForExit();
-                // True only when the keyboard runs and shows no window. No process at all gives
-                // false.
-                return IsVirtualKeyboardActive(virtualKeyboardProcessName) && string.IsNullOrWhiteSpace(windows);
+                // True only when the running keyboard shows no window.
+                return string.IsNullOrWhiteSpace(windows);
             }
             if (Helpers.IsMacOs())
             {
